@@ -79,7 +79,7 @@ public sealed class Bandeau : Window {
             var texte2 = saisie.Text.Trim();
             if (e.Key != Key.Return || texte2 == "" || session == null) return;
             appli.Poste.EnvoyerChat(session, texte2);
-            Bulles.Ajouter(chat, defil, texte2, soi: true);
+            Bulles.Ajouter(chat, defil, texte2, moi: true);
             saisie.Clear();
         };
         // The key handler above reads defil only when a key is pressed, so it can be assigned
@@ -149,7 +149,7 @@ public sealed class Bandeau : Window {
         // back to that technician, and it opens the chat even if it was folded.
         session = id;
         zoneChat.Visibility = Visibility.Visible;
-        Bulles.Ajouter(chat, defil, texte, soi: false);
+        Bulles.Ajouter(chat, defil, texte, moi: false);
         Actualiser();
     }
 }

@@ -22,7 +22,7 @@ namespace Onyx
         public static List<Moniteur> Lister()
         {
             var liste = new List<Moniteur>();
-            EnumDisplayMonitors(IntPtr.Zero, IntPtr.Zero, (h, dc, ref Rect32 r, IntPtr d) =>
+            EnumDisplayMonitors(IntPtr.Zero, IntPtr.Zero, (IntPtr h, IntPtr dc, ref Rect32 r, IntPtr d) =>
             {
                 var i = new Info { Taille = Marshal.SizeOf(typeof(Info)) };
                 if (GetMonitorInfo(h, ref i)) liste.Add(new Moniteur { Nom = i.Nom, Zone = i.Zone });
@@ -79,7 +79,7 @@ namespace Onyx
                 }
                 if (!different) continue;
                 for (int r = 0; r < h; r++)
-                    Buffer.MemoryCopy(src + (long)(y + r) * pas + x * 4, image + ((long)(y + r) * g.L + x) * 4, l * 4, l * 4);
+                    System.Buffer.MemoryCopy(src + (long)(y + r) * pas + x * 4, image + ((long)(y + r) * g.L + x) * 4, l * 4, l * 4);
                 modifies[i] = change = true;
             }
             return change;
@@ -151,7 +151,7 @@ namespace Onyx
                         }
                         sortie.Dispose();
                     }
-            if (duplication == null) throw new SharpDXException(ResultCode.NotFound);
+            if (duplication == null) throw new SharpDXException(SharpDX.DXGI.ResultCode.NotFound);
             L = m.Zone.L; H = m.Zone.H;
             copie = new Texture2D(carte, new Texture2DDescription
             {
@@ -166,7 +166,7 @@ namespace Onyx
             try
             {
                 var res = duplication.TryAcquireNextFrame(attenteMs, out OutputDuplicateFrameInformation info, out r);
-                if (res == ResultCode.WaitTimeout) return Prise.Rien;
+                if (res == SharpDX.DXGI.ResultCode.WaitTimeout) return Prise.Rien;
                 res.CheckError();
             }
             catch (SharpDXException) { return Prise.Perdu; }
