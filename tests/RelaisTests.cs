@@ -1,0 +1,208 @@
+using System;
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading.Tasks;
+using Onyx;
+using Xunit;
+
+/// <summary>Starts the relay stand-in of stubs/Relais on a free loopback port and points Config at it.</summary>
+public sealed class RelaisLocal : IDisposable
+{
+    readonly Process processus;
+    public readonly string Dossier = Path.Combine(Path.GetTempPath(), "onyx-essais-" + Guid.NewGuid().ToString("N"));
+    public string Maj => Path.Combine(Dossier, "maj");
+    public const string Invitation = "bienvenue";
+
+    public RelaisLocal()
+    {
+        var racine = AppDomain.CurrentDomain.BaseDirectory;
+        while (!Directory.Exists(Path.Combine(racine, "stubs", "Relais"))) racine = Path.GetDirectoryName(racine);
+        var l = new TcpListener(IPAddress.Loopback, 0);
+        l.Start();
+        int port = ((IPEndPoint)l.LocalEndpoint).Port;
+        l.Stop();
+        Directory.CreateDirectory(Maj);
+        processus = Process.Start(new ProcessStartInfo("dotnet",
+            $"\"{Path.Combine(racine, "stubs", "Relais", "bin", "Debug", "net10.0", "Relais.dll")}\" --port {port} --donnees \"{Path.Combine(Dossier, "donnees")}\" --maj \"{Maj}\" --invitation {Invitation}")
+        { UseShellExecute = false, RedirectStandardOutput = true });
+        processus.StandardOutput.ReadLine();
+        Environment.SetEnvironmentVariable("ONYX_RELAIS", "ws://127.0.0.1:" + port);
+    }
+
+    public void Dispose() { try { processus.Kill(); } catch (InvalidOperationException) { } }
+}
+
+/// <summary>The agent of these tests: remembers what the technician sent it.</summary>
+sealed class AgentEssai : IAgent
+{
+    public readonly ConcurrentQueue<byte[]> Entrees = new ConcurrentQueue<byte[]>();
+    public event Action<byte[], Priorite> Sortie;
+    public event Action Perdu;
+    public bool Preparer() => true;
+    public void Demarrer() => Sortie?.Invoke(new Ecrivain(Msg.Ecran, 8).U8(0).U16(64).U16(64).Fin(), Priorite.Normale);
+    public void Entree(byte[] m) => Entrees.Enqueue(m);
+    public void Dispose() { }
+}
+
+public class RelaisTests : IClassFixture<RelaisLocal>
+{
+    readonly RelaisLocal relais;
+    public RelaisTests(RelaisLocal r) { relais = r; }
+
+    static ClientRelais Technicien()
+    {
+        var c = new ClientRelais(() => new Json[0]);
+        c.Demarrer();
+        Attendre.Que(() => c.Etat == EtatRelais.EnLigne);
+        return c;
+    }
+
+    static async Task<ClientRelais> Connecte(string identifiant)
+    {
+        var c = Technicien();
+        var r = await c.Identifier(new Json { ["t"] = "creer", ["invitation"] = await Invitation(), ["identifiant"] = identifiant, ["nom"] = "Tech " + identifiant, ["mdp"] = "motdepasse-long", ["appareil"] = "essai" });
+        Assert.Equal("tech.ok", r.Texte("t", ""));
+        return c;
+    }
+
+    static int invitations;
+    static async Task<string> Invitation()
+    {
+        if (invitations++ == 0) return RelaisLocal.Invitation;
+        using (var c = Technicien())
+        {
+            await c.Identifier(new Json { ["t"] = "connexion", ["identifiant"] = "premier", ["mdp"] = "motdepasse-long" });
+            return (await c.Demander(new Json { ["t"] = "rpc", ["m"] = "inviter" })).Texte("code", "");
+        }
+    }
+
+    PosteCore Poste(AgentEssai agent)
+    {
+        var p = new PosteCore(new Identite(Path.Combine(relais.Dossier, Guid.NewGuid().ToString("N"))), false, s => agent);
+        p.Demarrer();
+        Attendre.Que(() => p.Numero != 0 && p.Relais == EtatRelais.EnLigne);
+        return p;
+    }
+
+    [Fact]
+    public async Task UnTechnicienJointLePosteParNumeroEtCodePuisEchangeMessagesEtFichiers()
+    {
+        var agent = new AgentEssai();
+        using (var poste = Poste(agent))
+        using (var tech = await Connecte("premier"))
+        using (var s = new SessionTech(tech, poste.Numero, null, "code", poste.Code))
+        using (var fichiers = new GestionFichiers(s.Envoyer))
+        {
+            var recus = new BlockingCollection<byte[]>();
+            s.Recu += m => { if ((Msg)m[0] >= Msg.Fichier && (Msg)m[0] <= Msg.FichierAccuse) fichiers.Traiter(m); else recus.Add(m); };
+            s.Demarrer();
+            Attendre.Que(() => s.Etat == EtatTech.Active || s.Etat == EtatTech.Finie);
+            Assert.Equal(EtatTech.Active, s.Etat);
+            Assert.Equal(poste.Sessions.Single().Verification, s.Verification);
+
+            Assert.True(recus.TryTake(out var ecran, 10000));
+            Assert.Equal(Msg.Ecran, (Msg)ecran[0]);
+            s.Envoyer(new Ecrivain(Msg.SourisPos, 4).U16(100).U16(200).Fin());
+            Attendre.Que(() => agent.Entrees.Any(m => (Msg)m[0] == Msg.SourisPos));
+            poste.EnvoyerChat(poste.Sessions[0].Id, "bonjour");
+            Attendre.Que(() => recus.Any(m => (Msg)m[0] == Msg.Chat && new Lecteur(m, 1).Json().Texte("texte", "") == "bonjour"));
+
+            // Un fichier part vers le poste, puis revient par le dossier distant.
+            var local = Path.Combine(relais.Dossier, "local");
+            var distant = Path.Combine(relais.Dossier, "distant");
+            Directory.CreateDirectory(local);
+            Directory.CreateDirectory(distant);
+            var contenu = new byte[300000];
+            new Random(3).NextBytes(contenu);
+            File.WriteAllBytes(Path.Combine(local, "a.bin"), contenu);
+            var termines = new BlockingCollection<Transferts.Transfert>();
+            fichiers.Termine += termines.Add;
+            fichiers.Envoyer(new[] { Path.Combine(local, "a.bin") }, distant);
+            Assert.True(termines.TryTake(out var envoi, 30000));
+            Assert.Null(envoi.Erreur);
+            Assert.Equal(contenu, File.ReadAllBytes(Path.Combine(distant, "a.bin")));
+            var retour = Path.Combine(relais.Dossier, "retour");
+            fichiers.Recuperer(distant, "distant", true, 0, retour);
+            Assert.True(termines.TryTake(out var reception, 30000));
+            Assert.Null(reception.Erreur);
+            Assert.Equal(contenu, File.ReadAllBytes(Path.Combine(retour, "distant", "a.bin")));
+
+            s.Terminer();
+            Attendre.Que(() => poste.Sessions.Count == 0);
+        }
+    }
+
+    [Fact]
+    public async Task UnMauvaisCodeEstRefuse()
+    {
+        using (var poste = Poste(new AgentEssai()))
+        using (var tech = await Connecte("second"))
+        using (var s = new SessionTech(tech, poste.Numero, null, "code", poste.Code == "000000" ? "111111" : "000000"))
+        {
+            s.Demarrer();
+            Attendre.Que(() => s.Etat == EtatTech.Finie);
+            Assert.True(s.CodeRefuse);
+            Assert.Empty(poste.Sessions);
+        }
+    }
+
+    [Fact]
+    public async Task UnAppelSansCompteOuVersUnNumeroInconnuEstRefuse()
+    {
+        using (var tech = Technicien())
+        {
+            Assert.Equal("compte", (await tech.Demander(new Json { ["t"] = "appel", ["cible"] = "123456789" })).Texte("motif", ""));
+            await tech.Identifier(new Json { ["t"] = "connexion", ["identifiant"] = "premier", ["mdp"] = "motdepasse-long" });
+            Assert.Equal("numero", (await tech.Demander(new Json { ["t"] = "appel", ["cible"] = "12" })).Texte("motif", ""));
+            Assert.Equal("inconnu", (await tech.Demander(new Json { ["t"] = "appel", ["cible"] = "000000001" })).Texte("motif", ""));
+        }
+    }
+
+    [Fact]
+    public async Task UnCompteCreeSeConnecteEtUnMauvaisMotDePasseEstRefuse()
+    {
+        using (var tech = await Connecte("troisieme"))
+        {
+            Assert.True((await tech.Demander(new Json { ["t"] = "rpc", ["m"] = "poste.enregistrer", ["id"] = "123456789", ["nom"] = "Bureau" })).Vrai("ok"));
+            var postes = await tech.Demander(new Json { ["t"] = "rpc", ["m"] = "postes" });
+            Assert.Equal("Bureau", postes.Liste("postes").Single().Texte("nom", ""));
+            Assert.False((await tech.Demander(new Json { ["t"] = "rpc", ["m"] = "mdp", ["ancien"] = "faux", ["nouveau"] = "nouveau-mot-de-passe" })).Vrai("ok"));
+            Assert.True((await tech.Demander(new Json { ["t"] = "rpc", ["m"] = "deconnexion" })).Vrai("ok"));
+        }
+        using (var c = Technicien())
+        {
+            var bon = await c.Identifier(new Json { ["t"] = "connexion", ["identifiant"] = "troisieme", ["mdp"] = "motdepasse-long" });
+            Assert.Equal("tech.ok", bon.Texte("t", ""));
+            Assert.NotEqual("", bon.Texte("jeton", ""));
+            var faux = await c.Identifier(new Json { ["t"] = "connexion", ["identifiant"] = "troisieme", ["mdp"] = "mauvais-mot" });
+            Assert.Equal("identifiants", faux.Texte("motif", ""));
+            var pris = await c.Identifier(new Json { ["t"] = "creer", ["invitation"] = await Invitation(), ["identifiant"] = "troisieme", ["nom"] = "x", ["mdp"] = "motdepasse-long" });
+            Assert.Equal("pris", pris.Texte("motif", ""));
+            var invitation = await c.Identifier(new Json { ["t"] = "creer", ["invitation"] = "inconnue", ["identifiant"] = "quatrieme", ["nom"] = "x", ["mdp"] = "motdepasse-long" });
+            Assert.Equal("invitation", invitation.Texte("motif", ""));
+        }
+    }
+
+    [Fact]
+    public async Task UneMiseAJourPlusRecenteEstTrouveeEtTelechargee()
+    {
+        var programme = new byte[5000];
+        new Random(5).NextBytes(programme);
+        File.WriteAllBytes(Path.Combine(relais.Maj, "Onyx-9.9.9.exe"), programme);
+        File.WriteAllText(Path.Combine(relais.Maj, "maj.json"), "{\"version\":\"9.9.9\",\"taille\":5000,\"fichier\":\"Onyx-9.9.9.exe\",\"nouveautes\":[\"Plus rapide\"]}");
+        var m = await MiseAJour.Chercher();
+        Assert.True(m.PlusRecente);
+        Assert.Equal("Plus rapide", m.Nouveautes.Single());
+        var f = await MiseAJour.Telecharger(m, Path.Combine(relais.Dossier, "telechargement"));
+        Assert.Equal(programme, File.ReadAllBytes(f));
+
+        m.Taille = 4000;
+        await Assert.ThrowsAsync<InvalidDataException>(() => MiseAJour.Telecharger(m, Path.Combine(relais.Dossier, "telechargement")));
+        File.WriteAllText(Path.Combine(relais.Maj, "maj.json"), "{\"version\":\"" + Config.VersionTexte + "\",\"taille\":5000,\"fichier\":\"Onyx-9.9.9.exe\"}");
+        Assert.False((await MiseAJour.Chercher()).PlusRecente);
+    }
+}
