@@ -69,7 +69,7 @@ namespace Onyx
                             while (t.Fait - Interlocked.Read(ref t.Accuse) > Fenetre && !t.Fini && !arret) await t.Signal.WaitAsync(500);
                             var d = new byte[n];
                             Buffer.BlockCopy(tampon, 0, d, 0, n);
-                            envoyer(new Ecrivain(Msg.FichierDonnees, n + 4).U32(t.Id).Brut(d).Fin(), Priorite.Basse);
+                            envoyer(new Ecrivain(Msg.FichierDonnees, n + 4).U32(t.Id).Brut(d).Fin(), Priorite.Normale);
                             t.Fait += n;
                             Signaler(t);
                         }
@@ -114,12 +114,17 @@ namespace Onyx
             t.Signal.Release();
         }
 
-        /// <summary>Côté récepteur : l'émetteur a tout envoyé.</summary>
+        /// <summary>Côté récepteur : l'émetteur a tout envoyé ; un fichier incomplet lui est signalé en échec.</summary>
         public void Fin(uint id)
         {
             if (!encours.TryRemove(id, out var t)) return;
             t.Flux?.Dispose();
-            if (t.Fait != t.Taille) { t.Erreur = "Fichier incomplet"; File.Delete(t.Chemin + ".partiel"); }
+            if (t.Fait != t.Taille)
+            {
+                t.Erreur = "Fichier incomplet";
+                File.Delete(t.Chemin + ".partiel");
+                Dire(new Json { ["op"] = "echec", ["id"] = (double)id, ["motif"] = t.Erreur });
+            }
             else
             {
                 if (File.Exists(t.Chemin)) File.Delete(t.Chemin);

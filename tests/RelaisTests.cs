@@ -61,24 +61,22 @@ public class RelaisTests : IClassFixture<RelaisLocal>
         return c;
     }
 
-    static async Task<ClientRelais> Connecte(string identifiant)
+    static async Task<ClientRelais> Creer(string identifiant, string invitation)
     {
         var c = Technicien();
-        var r = await c.Identifier(new Json { ["t"] = "creer", ["invitation"] = await Invitation(), ["identifiant"] = identifiant, ["nom"] = "Tech " + identifiant, ["mdp"] = "motdepasse-long", ["appareil"] = "essai" });
+        var r = await c.Identifier(new Json { ["t"] = "creer", ["invitation"] = invitation, ["identifiant"] = identifiant, ["nom"] = "Tech " + identifiant, ["mdp"] = "motdepasse-long", ["appareil"] = "essai" });
         Assert.Equal("tech.ok", r.Texte("t", ""));
         return c;
     }
 
-    static int invitations;
-    static async Task<string> Invitation()
-    {
-        if (invitations++ == 0) return RelaisLocal.Invitation;
-        using (var c = Technicien())
-        {
-            await c.Identifier(new Json { ["t"] = "connexion", ["identifiant"] = "premier", ["mdp"] = "motdepasse-long" });
-            return (await c.Demander(new Json { ["t"] = "rpc", ["m"] = "inviter" })).Texte("code", "");
-        }
-    }
+    /// <summary>The first account takes the relay's own invitation and invites the others.</summary>
+    static Task<ClientRelais> premier;
+    static readonly object verrou = new object();
+    static Task<ClientRelais> Premier() { lock (verrou) return premier ?? (premier = Creer("premier", RelaisLocal.Invitation)); }
+
+    static async Task<string> Invitation() => (await (await Premier()).Demander(new Json { ["t"] = "rpc", ["m"] = "inviter" })).Texte("code", "");
+
+    static async Task<ClientRelais> Connecte(string identifiant) => await Creer(identifiant, await Invitation());
 
     PosteCore Poste(AgentEssai agent)
     {
@@ -93,7 +91,7 @@ public class RelaisTests : IClassFixture<RelaisLocal>
     {
         var agent = new AgentEssai();
         using (var poste = Poste(agent))
-        using (var tech = await Connecte("premier"))
+        using (var tech = await Connecte("cinquieme"))
         using (var s = new SessionTech(tech, poste.Numero, null, "code", poste.Code))
         using (var fichiers = new GestionFichiers(s.Envoyer))
         {
@@ -101,7 +99,7 @@ public class RelaisTests : IClassFixture<RelaisLocal>
             s.Recu += m => { if ((Msg)m[0] >= Msg.Fichier && (Msg)m[0] <= Msg.FichierAccuse) fichiers.Traiter(m); else recus.Add(m); };
             s.Demarrer();
             Attendre.Que(() => s.Etat == EtatTech.Active || s.Etat == EtatTech.Finie);
-            Assert.Equal(EtatTech.Active, s.Etat);
+            Assert.True(s.Etat == EtatTech.Active, s.Texte);
             Assert.Equal(poste.Sessions.Single().Verification, s.Verification);
 
             Assert.True(recus.TryTake(out var ecran, 10000));
@@ -156,6 +154,7 @@ public class RelaisTests : IClassFixture<RelaisLocal>
         using (var tech = Technicien())
         {
             Assert.Equal("compte", (await tech.Demander(new Json { ["t"] = "appel", ["cible"] = "123456789" })).Texte("motif", ""));
+            await Premier();
             await tech.Identifier(new Json { ["t"] = "connexion", ["identifiant"] = "premier", ["mdp"] = "motdepasse-long" });
             Assert.Equal("numero", (await tech.Demander(new Json { ["t"] = "appel", ["cible"] = "12" })).Texte("motif", ""));
             Assert.Equal("inconnu", (await tech.Demander(new Json { ["t"] = "appel", ["cible"] = "000000001" })).Texte("motif", ""));

@@ -41,10 +41,11 @@ app.Map("/s", async (HttpContext c) =>
     var ws = await c.WebSockets.AcceptWebSocketAsync();
     WebSocket autre;
     var moi = new TaskCompletionSource<WebSocket>();
-    if (attente.TryRemove(cle, out var premier)) { premier.Autre.SetResult(ws); autre = premier.Ws; }
+    (WebSocket Ws, TaskCompletionSource<WebSocket> Autre) premier = default;
+    lock (attente) if (!attente.TryRemove(cle, out premier)) attente[cle] = (ws, moi);
+    if (premier.Ws != null) { premier.Autre.SetResult(ws); autre = premier.Ws; }
     else
     {
-        attente[cle] = (ws, moi);
         var fini = await Task.WhenAny(moi.Task, Task.Delay(30000));
         if (fini != moi.Task) { attente.TryRemove(cle, out _); ws.Abort(); return; }
         autre = moi.Task.Result;
@@ -122,8 +123,8 @@ sealed class Relais
             }
         }
         catch (Exception) { }
-        vers.Abort();
-        de.Abort();
+        // A graceful close lets the last forwarded message reach the other end before it ends.
+        try { await vers.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "", CancellationToken.None); } catch (Exception) { vers.Abort(); }
     }
 
     static async Task<JsonObject> Recevoir(WebSocket ws)
