@@ -116,7 +116,8 @@ namespace Onyx
         }
 
         internal IAgent Fabriquer(SessionPoste s) => fabrique(s);
-        internal void Ouverte() { SessionOuverte?.Invoke(); Change?.Invoke(); }
+        internal void Ouverte() => SessionOuverte?.Invoke();
+        internal void Actualiser() => Change?.Invoke();
         internal void Attend(SessionPoste s) { Demande?.Invoke(s.Vue()); Change?.Invoke(); }
         internal void Message(SessionPoste s, string texte) => Chat?.Invoke(s.Id, s.Technicien, texte);
 
@@ -207,7 +208,7 @@ namespace Onyx
             agent = nouveau;
             ancien?.Dispose();
             if (nouveau.Preparer()) nouveau.Demarrer();
-            core.Ouverte();
+            core.Actualiser();
         }
 
         /// <summary>Un avis pour le technicien.</summary>
@@ -305,7 +306,7 @@ namespace Onyx
         readonly Diffuseur diffuseur = new Diffuseur();
         readonly Timer curseur;
         IntPtr formeEnvoyee;
-        int dernierePosition = -1;
+        (int X, int Y, int Etat) dernierePosition = (-1, -1, -1);
 
         public event Action<byte[], Priorite> Sortie;
         public event Action Perdu;
@@ -333,9 +334,8 @@ namespace Onyx
             bool dedans = p.X >= z.G && p.X < z.D && p.Y >= z.Ht && p.Y < z.B;
             int x = Math.Max(0, Math.Min(65535, (p.X - z.G) * 65536 / z.L)), y = Math.Max(0, Math.Min(65535, (p.Y - z.Ht) * 65536 / z.H));
             int etat = (visible ? 1 : 0) | (dedans ? 2 : 0);
-            int code = x ^ y << 16 ^ etat << 30;
-            if (code == dernierePosition) return;
-            dernierePosition = code;
+            if (dernierePosition == (x, y, etat)) return;
+            dernierePosition = (x, y, etat);
             Sortie?.Invoke(new Ecrivain(Msg.CurseurPos, 8).U16(x).U16(y).U8(etat).Fin(), Priorite.Haute);
         }
 
