@@ -1,18 +1,19 @@
 /*
- * Stand-in for SharpDX.MediaFoundation, which no registry serves: Media Foundation is a part of
- * Windows. It holds only the members Onyx_Noyau.cs calls. Types and buffers work in memory, but a
- * Transform cannot be created: its constructor throws NotSupportedException, so the H.264 codecs
- * report that video is unavailable and the rest of the program runs on.
+ * Stand-in for SharpDX.MediaFoundation, which no registry serves. It holds only the members
+ * Onyx_Noyau.cs calls and hands each one on to Windows' own Media Foundation through the COM
+ * interfaces of NAudio.Wasapi (NAudio.MediaFoundation): a Transform is the COM object of its class
+ * id kept as an IMFTransform, and media types, samples, buffers and attributes are the real
+ * IMFMediaType, IMFSample, IMFMediaBuffer and IMFAttributes objects. It runs only on Windows.
  */
 using System;
-using System.Collections.Generic;
 using System.Runtime.InteropServices;
+using NAudio.MediaFoundation;
 
 namespace SharpDX.MediaFoundation
 {
     public static class MediaManager
     {
-        public static void Startup(bool lite) { }
+        public static void Startup(bool lite) => MediaFoundationApi.Startup();
     }
 
     [ComImport, Guid("901db4c7-31ce-41a2-85dc-8fa0bf41b8da"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
@@ -56,60 +57,138 @@ namespace SharpDX.MediaFoundation
     public static class ResultCode
     {
         public static readonly ResultDescriptor TransformStreamChange = new ResultDescriptor(unchecked((int)0xC00D6D61), "SharpDX.MediaFoundation", "MF_E_TRANSFORM_STREAM_CHANGE", "TransformStreamChange");
+        internal const int TransformNeedMoreInput = unchecked((int)0xC00D6D72);
     }
 
     public struct TOutputStreamInformation { public int DwFlags, CbSize, CbAlignment; }
     public struct TOutputDataBuffer { public int DwStreamID; public Sample PSample; public int DwStatus; }
 
-    /// <summary>Attributes kept in memory, by key.</summary>
+    /// <summary>Attributes of a Media Foundation object: GUID, UINT32 or UINT64 by the key's type.</summary>
     public class MediaAttributes : IDisposable
     {
-        readonly Dictionary<Guid, object> valeurs = new Dictionary<Guid, object>();
-        public void Set<T>(Guid cle, T valeur) => valeurs[cle] = valeur;
-        public void Set<T>(MediaAttributeKey<T> cle, T valeur) => valeurs[cle.Guid] = valeur;
-        public T Get<T>(MediaAttributeKey<T> cle) => valeurs.TryGetValue(cle.Guid, out var v) ? (T)v : throw new SharpDXException(Result.Fail);
-        public void Dispose() { }
+        readonly IMFAttributes attributs;
+        internal MediaAttributes(IMFAttributes attributs) { this.attributs = attributs; }
+
+        public void Set<T>(Guid cle, T valeur)
+        {
+            switch ((object)valeur)
+            {
+                case Guid g: attributs.SetGUID(cle, g); break;
+                case long l: attributs.SetUINT64(cle, l); break;
+                default: attributs.SetUINT32(cle, Convert.ToInt32(valeur)); break;
+            }
+        }
+
+        public void Set<T>(MediaAttributeKey<T> cle, T valeur) => Set(cle.Guid, valeur);
+
+        /// <summary>A missing attribute throws SharpDXException with Media Foundation's code.</summary>
+        public T Get<T>(MediaAttributeKey<T> cle)
+        {
+            try
+            {
+                if (typeof(T) == typeof(Guid)) { attributs.GetGUID(cle.Guid, out Guid g); return (T)(object)g; }
+                if (typeof(T) == typeof(long)) { attributs.GetUINT64(cle.Guid, out long l); return (T)(object)l; }
+                attributs.GetUINT32(cle.Guid, out int i);
+                return (T)(object)i;
+            }
+            catch (COMException e) { throw new SharpDXException(new Result(e.HResult)); }
+        }
+
+        public void Dispose() => Marshal.ReleaseComObject(attributs);
     }
 
-    public sealed class MediaType : MediaAttributes { }
+    public sealed class MediaType : MediaAttributes
+    {
+        internal readonly IMFMediaType Type;
+        public MediaType() : this(MediaFoundationApi.CreateMediaType()) { }
+        internal MediaType(IMFMediaType type) : base(type) { Type = type; }
+    }
 
     public sealed class MediaBuffer : IDisposable
     {
-        IntPtr memoire;
-        readonly int capacite;
-        public int CurrentLength { get; set; }
-        internal MediaBuffer(int capacite) { this.capacite = capacite; memoire = Marshal.AllocHGlobal(Math.Max(1, capacite)); }
-        public IntPtr Lock(out int max, out int actuelle) { max = capacite; actuelle = CurrentLength; return memoire; }
-        public void Unlock() { }
-        public void Dispose() { if (memoire != IntPtr.Zero) Marshal.FreeHGlobal(memoire); memoire = IntPtr.Zero; }
+        internal readonly IMFMediaBuffer Tampon;
+        internal MediaBuffer(IMFMediaBuffer tampon) { Tampon = tampon; }
+        public int CurrentLength
+        {
+            get { Tampon.GetCurrentLength(out int n); return n; }
+            set => Tampon.SetCurrentLength(value);
+        }
+        public IntPtr Lock(out int max, out int actuelle) { Tampon.Lock(out IntPtr p, out max, out actuelle); return p; }
+        public void Unlock() => Tampon.Unlock();
+        public void Dispose() => Marshal.ReleaseComObject(Tampon);
     }
 
     public sealed class Sample : IDisposable
     {
-        readonly List<MediaBuffer> tampons = new List<MediaBuffer>();
-        public long SampleTime { get; set; }
-        public long SampleDuration { get; set; }
-        public void AddBuffer(MediaBuffer b) => tampons.Add(b);
-        public void Dispose() { }
+        internal readonly IMFSample Echantillon = MediaFoundationApi.CreateSample();
+        public long SampleTime { set => Echantillon.SetSampleTime(value); }
+        public long SampleDuration { set => Echantillon.SetSampleDuration(value); }
+        public void AddBuffer(MediaBuffer b) => Echantillon.AddBuffer(b.Tampon);
+        public void Dispose() => Marshal.ReleaseComObject(Echantillon);
     }
 
     public static class MediaFactory
     {
-        public static MediaBuffer CreateMemoryBuffer(int taille) => new MediaBuffer(taille);
+        public static MediaBuffer CreateMemoryBuffer(int taille) => new MediaBuffer(MediaFoundationApi.CreateMemoryBuffer(taille));
         public static Sample CreateSample() => new Sample();
     }
 
-    /// <summary>A Media Foundation transform: none can be created outside Windows' Media Foundation.</summary>
+    /// <summary>A Media Foundation transform, created from its class id; NativePointer is its IUnknown.</summary>
     public sealed class Transform : ComObject
     {
-        public Transform(Guid classe) => throw new NotSupportedException("Media Foundation n'est pas disponible.");
-        public MediaAttributes Attributes { get; } = new MediaAttributes();
-        public void SetInputType(int flux, MediaType t, int drapeaux) => throw new NotSupportedException();
-        public void SetOutputType(int flux, MediaType t, int drapeaux) => throw new NotSupportedException();
-        public void GetOutputStreamInfo(int flux, out TOutputStreamInformation info) => throw new NotSupportedException();
-        public bool TryGetOutputAvailableType(int flux, int index, out MediaType t) => throw new NotSupportedException();
-        public void ProcessMessage(TMessageType message, IntPtr parametre) => throw new NotSupportedException();
-        public void ProcessInput(int flux, Sample s, int drapeaux) => throw new NotSupportedException();
-        public bool ProcessOutput(TransformProcessOutputFlags f, TOutputDataBuffer[] sorties, out TransformProcessOutputStatus statut) => throw new NotSupportedException();
+        readonly IMFTransform mft;
+
+        public Transform(Guid classe) : this(Activator.CreateInstance(System.Type.GetTypeFromCLSID(classe, true))) { }
+        Transform(object com) : base(Marshal.GetIUnknownForObject(com))
+        {
+            mft = (IMFTransform)com;
+            mft.GetAttributes(out IMFAttributes a);
+            Attributes = new MediaAttributes(a);
+        }
+
+        public MediaAttributes Attributes { get; }
+        public void SetInputType(int flux, MediaType t, int drapeaux) => mft.SetInputType(flux, t.Type, (_MFT_SET_TYPE_FLAGS)drapeaux);
+        public void SetOutputType(int flux, MediaType t, int drapeaux) => mft.SetOutputType(flux, t.Type, (_MFT_SET_TYPE_FLAGS)drapeaux);
+
+        public void GetOutputStreamInfo(int flux, out TOutputStreamInformation info)
+        {
+            mft.GetOutputStreamInfo(flux, out MFT_OUTPUT_STREAM_INFO i);
+            info = new TOutputStreamInformation { DwFlags = (int)i.dwFlags, CbSize = i.cbSize, CbAlignment = i.cbAlignment };
+        }
+
+        /// <summary>False once the list of output types is exhausted.</summary>
+        public bool TryGetOutputAvailableType(int flux, int index, out MediaType t)
+        {
+            t = null;
+            try { mft.GetOutputAvailableType(flux, index, out IMFMediaType m); t = new MediaType(m); return true; }
+            catch (COMException e) when (e.HResult == MediaFoundationErrors.MF_E_NO_MORE_TYPES) { return false; }
+        }
+
+        public void ProcessMessage(TMessageType message, IntPtr parametre) => mft.ProcessMessage((MFT_MESSAGE_TYPE)message, parametre);
+        public void ProcessInput(int flux, Sample s, int drapeaux) => mft.ProcessInput(flux, s.Echantillon, drapeaux);
+
+        /// <summary>False when the transform needs more input; a stream change throws SharpDXException.</summary>
+        public bool ProcessOutput(TransformProcessOutputFlags f, TOutputDataBuffer[] sorties, out TransformProcessOutputStatus statut)
+        {
+            var o = new MFT_OUTPUT_DATA_BUFFER[sorties.Length];
+            for (int i = 0; i < o.Length; i++) o[i] = new MFT_OUTPUT_DATA_BUFFER { dwStreamID = sorties[i].DwStreamID, pSample = sorties[i].PSample?.Echantillon };
+            int hr = mft.ProcessOutput((_MFT_PROCESS_OUTPUT_FLAGS)f, o.Length, o, out _MFT_PROCESS_OUTPUT_STATUS s);
+            statut = (TransformProcessOutputStatus)s;
+            for (int i = 0; i < o.Length; i++)
+            {
+                sorties[i].DwStatus = (int)o[i].dwStatus;
+                if (o[i].pEvents != null) Marshal.ReleaseComObject(o[i].pEvents);
+            }
+            if (hr == ResultCode.TransformNeedMoreInput) return false;
+            if (hr == ResultCode.TransformStreamChange.Result.Code) throw new SharpDXException(ResultCode.TransformStreamChange);
+            new Result(hr).CheckError();
+            return true;
+        }
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing) { Attributes.Dispose(); Marshal.ReleaseComObject(mft); }
+            base.Dispose(disposing);
+        }
     }
 }
