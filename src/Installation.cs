@@ -232,6 +232,8 @@ namespace Onyx
             // When the running program is already the installed one, there is nothing to copy and
             // the rest only refreshes shortcuts and registry.
             if (!Config.EstInstalle) Remplacer(Config.Executable, Config.ProgrammeInstalle);
+            // Les réglages (l'adresse du relais) suivent le programme ; une mise à jour sans eux garde ceux en place.
+            if (!Config.EstInstalle && File.Exists(Config.Executable + ".config")) File.Copy(Config.Executable + ".config", Config.ProgrammeInstalle + ".config", true);
             DeleteFile(Config.ProgrammeInstalle + ":Zone.Identifier"); // fichier téléchargé : SmartScreen bloquerait le démarrage du service
             Raccourci(RaccourciMenu);
             if (bureau) Raccourci(RaccourciBureau);
