@@ -131,6 +131,7 @@ public class RelaisTests : IClassFixture<RelaisLocal>
 
             s.Terminer();
             Attendre.Que(() => poste.Sessions.Count == 0);
+            Attendre.Que(() => tech.Demander(new Json { ["t"] = "rpc", ["m"] = "historique" }).Result.Liste("sessions").All(h => h.Nombre("fin", 0) > 0));
         }
     }
 
@@ -179,10 +180,22 @@ public class RelaisTests : IClassFixture<RelaisLocal>
             Assert.NotEqual("", bon.Texte("jeton", ""));
             var faux = await c.Identifier(new Json { ["t"] = "connexion", ["identifiant"] = "troisieme", ["mdp"] = "mauvais-mot" });
             Assert.Equal("identifiants", faux.Texte("motif", ""));
-            var pris = await c.Identifier(new Json { ["t"] = "creer", ["invitation"] = await Invitation(), ["identifiant"] = "troisieme", ["nom"] = "x", ["mdp"] = "motdepasse-long" });
+            // Invitation codes read as the account form shows them, and match whatever their case.
+            var code = await Invitation();
+            Assert.Matches("^[0-9A-F]{4}-[0-9A-F]{4}-[0-9A-F]{4}$", code);
+            var pris = await c.Identifier(new Json { ["t"] = "creer", ["invitation"] = code.ToLowerInvariant(), ["identifiant"] = "troisieme", ["nom"] = "x", ["mdp"] = "motdepasse-long" });
             Assert.Equal("pris", pris.Texte("motif", ""));
             var invitation = await c.Identifier(new Json { ["t"] = "creer", ["invitation"] = "inconnue", ["identifiant"] = "quatrieme", ["nom"] = "x", ["mdp"] = "motdepasse-long" });
             Assert.Equal("invitation", invitation.Texte("motif", ""));
+
+            // A new password signs the account's other devices out, not the one that changed it.
+            using (var autre = Technicien())
+            {
+                var jeton = (await autre.Identifier(new Json { ["t"] = "connexion", ["identifiant"] = "troisieme", ["mdp"] = "motdepasse-long" })).Texte("jeton", "");
+                Assert.True((await c.Demander(new Json { ["t"] = "rpc", ["m"] = "mdp", ["ancien"] = "motdepasse-long", ["nouveau"] = "nouveau-mot-de-passe" })).Vrai("ok"));
+                Assert.Equal("tech.non", (await autre.Identifier(new Json { ["t"] = "tech", ["jeton"] = jeton })).Texte("t", ""));
+                Assert.Equal("tech.ok", (await autre.Identifier(new Json { ["t"] = "tech", ["jeton"] = bon.Texte("jeton", "") })).Texte("t", ""));
+            }
         }
     }
 

@@ -1,9 +1,10 @@
 /*
  * Stand-in for the Onyx relay server, which cannot be had: a small working replacement on
  * loopback. /ws registers workstations (number kept per secret), forwards calls, keeps technician
- * accounts, invitations, saved machines and history in donnees/relais.json, and answers rpc calls;
- * /s?k=… pairs the two ends that give the same key, says {"t":"pret"} to both and forwards their
- * messages; /maj serves the update described by maj/maj.json and its file.
+ * accounts, invitations (in upper case), saved machines and history in donnees/relais.json, and
+ * answers rpc calls; /s?k=… pairs the two ends that give the same key, says {"t":"pret"} to both,
+ * forwards their messages and stamps the call's end in the history when they close; /maj serves
+ * the update described by maj/maj.json and its file.
  * Start: dotnet run --project stubs/Relais -- --port 8765 [--invitation CODE] [--donnees DIR] [--maj DIR]
  */
 using System.Collections.Concurrent;
@@ -47,11 +48,12 @@ app.Map("/s", async (HttpContext c) =>
     else
     {
         var fini = await Task.WhenAny(moi.Task, Task.Delay(30000));
-        if (fini != moi.Task) { attente.TryRemove(cle, out _); ws.Abort(); return; }
+        if (fini != moi.Task) { attente.TryRemove(cle, out _); ws.Abort(); relais.Finir(cle); return; }
         autre = moi.Task.Result;
     }
     await Relais.Dire(ws, new JsonObject { ["t"] = "pret" });
     await Relais.Copier(autre, ws);
+    relais.Finir(cle);
 });
 
 app.MapGet("/maj", () =>
@@ -73,7 +75,7 @@ sealed class Lien
     public WebSocket Ws;
     public readonly SemaphoreSlim Envoi = new(1);
     public long Numero;
-    public string Machine = "", Compte;
+    public string Machine = "", Compte, Jeton;
 }
 
 sealed class Relais
@@ -82,6 +84,8 @@ sealed class Relais
     readonly JsonObject donnees;
     readonly ConcurrentDictionary<long, Lien> postes = new();
     readonly ConcurrentDictionary<Lien, bool> techniciens = new();
+    /// <summary>The history entry of each call whose pipe is still open, by pipe key.</summary>
+    readonly ConcurrentDictionary<string, JsonObject> ouvertes = new();
 
     public Relais(string dossier)
     {
@@ -95,7 +99,16 @@ sealed class Relais
     JsonObject Table(string nom) => donnees[nom].AsObject();
     void Sauver() { lock (donnees) File.WriteAllText(fichier, donnees.ToJsonString()); }
 
-    public void Inviter(string code) { lock (donnees) Table("invitations")[code] = true; Sauver(); }
+    /// <summary>Invitation codes are kept in upper case, as the account form types them.</summary>
+    public void Inviter(string code) { lock (donnees) Table("invitations")[code.ToUpperInvariant()] = true; Sauver(); }
+
+    /// <summary>Stamps the end of the call whose pipe closed.</summary>
+    public void Finir(string cle)
+    {
+        if (!ouvertes.TryRemove(cle, out var e)) return;
+        lock (donnees) e["fin"] = Maintenant();
+        Sauver();
+    }
 
     public static async Task Dire(WebSocket ws, JsonObject j)
     {
@@ -173,7 +186,7 @@ sealed class Relais
             {
                 case "battement": return new JsonObject { ["t"] = "battement" };
                 case "poste": return Poste(l, j);
-                case "tech": return Entrer(l, Table("jetons")[Texte(j, "jeton")]?.GetValue<string>(), null);
+                case "tech": l.Jeton = Texte(j, "jeton"); return Entrer(l, Table("jetons")[l.Jeton]?.GetValue<string>(), null);
                 case "connexion":
                     var c = Table("comptes")[Texte(j, "identifiant").ToLowerInvariant()]?.AsObject();
                     if (c == null || Empreinte(Texte(j, "mdp"), Texte(c, "sel")) != Texte(c, "empreinte")) return Non("tech.non", "identifiants");
@@ -223,18 +236,19 @@ sealed class Relais
         l.Compte = identifiant;
         techniciens[l] = true;
         var r = new JsonObject { ["t"] = "tech.ok", ["compte"] = new JsonObject { ["identifiant"] = identifiant, ["nom"] = Texte(c, "nom"), ["admin"] = c["admin"]?.GetValue<bool>() ?? false } };
-        if (jeton != null) r["jeton"] = jeton;
+        if (jeton != null) r["jeton"] = l.Jeton = jeton;
         return r;
     }
 
     JsonObject Creer(Lien l, JsonObject j)
     {
         var id = Texte(j, "identifiant").ToLowerInvariant();
-        if (Table("invitations")[Texte(j, "invitation")] == null) return Non("tech.non", "invitation");
+        var invitation = Texte(j, "invitation").ToUpperInvariant();
+        if (Table("invitations")[invitation] == null) return Non("tech.non", "invitation");
         if (!Regex.IsMatch(id, "^[a-z0-9]{3,40}$")) return Non("tech.non", "identifiant");
         if (Texte(j, "mdp").Length < 10) return Non("tech.non", "mdp");
         if (Table("comptes").ContainsKey(id)) return Non("tech.non", "pris");
-        Table("invitations").Remove(Texte(j, "invitation"));
+        Table("invitations").Remove(invitation);
         var sel = Convert.ToBase64String(RandomNumberGenerator.GetBytes(16));
         Table("comptes")[id] = new JsonObject { ["nom"] = Texte(j, "nom"), ["sel"] = sel, ["empreinte"] = Empreinte(Texte(j, "mdp"), sel), ["admin"] = Table("comptes").Count == 0 };
         return Entrer(l, id, Nouveau(id));
@@ -252,9 +266,17 @@ sealed class Relais
         var nom = Texte(Table("comptes")[l.Compte].AsObject(), "nom");
         _ = Dire(poste, new JsonObject { ["t"] = "appel", ["cle"] = cle, ["session"] = session, ["technicien"] = nom });
         var historique = (Table("historique")[l.Compte] ??= new JsonArray()).AsArray();
-        historique.Add(new JsonObject { ["id"] = n, ["nom"] = poste.Machine, ["debut"] = Maintenant() });
+        var entree = new JsonObject { ["id"] = n, ["nom"] = poste.Machine, ["debut"] = Maintenant() };
+        historique.Add(entree);
+        ouvertes[cle] = entree;
         Sauver();
         return new JsonObject { ["t"] = "appel.ok", ["cle"] = cle, ["session"] = session, ["machine"] = poste.Machine };
+    }
+
+    /// <summary>Every token of the account but the one kept stops signing in.</summary>
+    void Revoquer(string compte, string garde)
+    {
+        foreach (var k in Table("jetons").Where(p => p.Value.GetValue<string>() == compte && p.Key != garde).Select(p => p.Key).ToList()) Table("jetons").Remove(k);
     }
 
     JsonObject Rpc(Lien l, JsonObject j)
@@ -294,14 +316,15 @@ sealed class Relais
                 if (Empreinte(Texte(j, "ancien"), Texte(compte, "sel")) != Texte(compte, "empreinte")) return Non("rpc", "identifiants");
                 if (Texte(j, "nouveau").Length < 10) return Non("rpc", "mdp");
                 compte["empreinte"] = Empreinte(Texte(j, "nouveau"), Texte(compte, "sel"));
+                Revoquer(l.Compte, l.Jeton);
                 break;
             case "inviter":
-                var code = Hasard(6);
+                var code = string.Join("-", Convert.ToHexString(RandomNumberGenerator.GetBytes(6)).Chunk(4).Select(c => new string(c)));
                 Table("invitations")[code] = true;
                 ok["code"] = code;
                 break;
             case "deconnexion":
-                foreach (var k in Table("jetons").Where(p => p.Value.GetValue<string>() == l.Compte).Select(p => p.Key).ToList()) Table("jetons").Remove(k);
+                Revoquer(l.Compte, null);
                 techniciens.TryRemove(l, out _);
                 l.Compte = null;
                 break;
