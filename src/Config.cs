@@ -113,7 +113,7 @@ namespace Onyx
 
     /// <summary>
     /// L'identité du poste dans poste.json : le secret qui lui garde son numéro auprès du relais, ce
-    /// numéro, et le vérificateur de l'accès permanent.
+    /// numéro, le vérificateur de l'accès permanent et celui de la reprise promise avant un redémarrage.
     /// </summary>
     public sealed class Identite
     {
@@ -141,12 +141,14 @@ namespace Onyx
             set => Changer(j => j["numero"] = (double)value);
         }
 
+        Verificateur Lire(string cle) => Verificateur.DepuisJson(Config.Lire(fichier).Objet(cle));
+        void Ecrire(string cle, Verificateur v) => Changer(j => { if (v == null) j.Remove(cle); else j[cle] = v.EnJson(); });
+
         /// <summary>Null retire l'accès permanent.</summary>
-        public Verificateur Permanent
-        {
-            get => Verificateur.DepuisJson(Config.Lire(fichier).Objet("permanent"));
-            set => Changer(j => { if (value == null) j.Remove("permanent"); else j["permanent"] = value.EnJson(); });
-        }
+        public Verificateur Permanent { get => Lire("permanent"); set => Ecrire("permanent", value); }
+
+        /// <summary>La reprise qu'un redémarrage laisse au technicien ; null l'efface.</summary>
+        public Verificateur Reprise { get => Lire("reprise"); set => Ecrire("reprise", value); }
     }
 
     /// <summary>La dernière version publiée, lue à l'adresse /maj du relais.</summary>

@@ -24,6 +24,14 @@ namespace Onyx
         readonly List<SessionPoste> sessions = new List<SessionPoste>();
         Verificateur verifCode, verifReprise;
         readonly Lazy<Verificateur> verifAccord = new Lazy<Verificateur>(() => Verificateur.Creer("onyx"));
+        /// <summary>Le poste redémarre : une reprise attend le programme d'après.</summary>
+        volatile bool redemarre;
+        /// <summary>Mauvais essais de suite, et fermeture, par genre d'accès.</summary>
+        readonly Dictionary<string, (int Echecs, DateTime Jusque)> essais = new Dictionary<string, (int, DateTime)>();
+        /// <summary>Après cinq mauvais essais de suite : le code est bloqué deux minutes, le permanent verrouillé dix.</summary>
+        static readonly Dictionary<string, (int Minutes, string Motif)> Fermetures = new Dictionary<string, (int, string)>
+        { ["code"] = (2, "bloque"), ["permanent"] = (10, "verrouille") };
+        const int EssaisPermis = 5, SessionsPermises = 3;
 
         public readonly ClientRelais ClientRelais;
         public readonly bool EstService;
@@ -47,6 +55,9 @@ namespace Onyx
             EstService = service;
             Numero = identite.Numero;
             relaisPropre = relais == null;
+            // La reprise promise avant un redémarrage ne sert qu'au programme qui suit.
+            verifReprise = identite.Reprise;
+            if (verifReprise != null) identite.Reprise = null;
             ClientRelais = relais ?? new ClientRelais(() => new[] { Annonce() });
             ClientRelais.Message += MessageRelais;
             ClientRelais.EtatChange += _ => Change?.Invoke();
@@ -88,10 +99,12 @@ namespace Onyx
         async Task Accueillir(Json j)
         {
             TuyauWs tuyau = null;
+            string demande = null;
             try
             {
                 tuyau = await TuyauWs.OuvrirSession(new Uri(Config.RelaisWs + "/s?k=" + Uri.EscapeDataString(j.Texte("cle", ""))), CancellationToken.None);
-                var (cles, genre) = await Echange.CotePoste(tuyau, j.Texte("session", ""), Trouver);
+                var (cles, genre) = await Echange.CotePoste(tuyau, j.Texte("session", ""), g => Trouver(demande = g));
+                Essai(genre, true);
                 var s = new SessionPoste(this, tuyau, cles, genre, j.Texte("technicien", "Technicien"));
                 lock (sessions) sessions.Add(s);
                 s.Demarrer();
@@ -99,20 +112,47 @@ namespace Onyx
             catch (Exception e)
             {
                 tuyau?.Dispose();
+                if ((e as RefusException)?.Motif == "code") Essai(demande, false);
                 Journal.Erreur("appel", e);
             }
         }
 
         Verificateur Trouver(string genre)
         {
+            lock (sessions) if (sessions.Count >= SessionsPermises) throw new RefusException("plein");
+            lock (essais)
+                if (Fermetures.TryGetValue(genre, out var f) && essais.TryGetValue(genre, out var e) && DateTime.UtcNow < e.Jusque)
+                    throw new RefusException(f.Motif);
             switch (genre)
             {
                 case "code": lock (sessions) return verifCode;
                 case "permanent": return identite.Permanent ?? throw new RefusException("sans-permanent");
                 case "accord": return verifAccord.Value;
-                case "reprise": return verifReprise ?? throw new RefusException("reprise");
+                case "reprise": return redemarre ? throw new RefusException("patience") : verifReprise ?? throw new RefusException("reprise");
                 default: throw new RefusException("version");
             }
+        }
+
+        /// <summary>Un bon essai remet le compte à zéro ; le cinquième mauvais de suite ferme ce genre d'accès, et un code fermé est remplacé.</summary>
+        void Essai(string genre, bool bon)
+        {
+            if (genre == null || !Fermetures.TryGetValue(genre, out var f)) return;
+            bool ferme;
+            lock (essais)
+            {
+                essais.TryGetValue(genre, out var e);
+                ferme = !bon && e.Echecs + 1 >= EssaisPermis;
+                essais[genre] = bon ? default : ferme ? (0, DateTime.UtcNow.AddMinutes(f.Minutes)) : (e.Echecs + 1, e.Jusque);
+            }
+            if (ferme && genre == "code") NouveauCode();
+        }
+
+        /// <summary>Le redémarrage demandé garde la session : le programme suivant accepte sa reprise, celui-ci fait patienter.</summary>
+        internal void Redemarrage(SessionPoste s)
+        {
+            redemarre = true;
+            identite.Reprise = Verificateur.Creer(s.Reprise);
+            Installation.ReprendreAuDemarrage(EstService);
         }
 
         internal IAgent Fabriquer(SessionPoste s) => fabrique(s);
@@ -176,17 +216,25 @@ namespace Onyx
         internal void Demarrer()
         {
             canal.Demarrer();
-            // Venu par accord, le technicien attend que la personne accepte à l'écran.
-            if (genre == "accord") { EnAttente = true; Dire(Msg.Accord, new Json { ["etat"] = "attente" }); core.Attend(this); }
+            // Venu par accord, le technicien attend que la personne accepte à l'écran ; la fenêtre
+            // se referme après 60 s sans réponse, et le poste le dit alors au technicien.
+            if (genre == "accord")
+            {
+                EnAttente = true;
+                Dire(Msg.Accord, new Json { ["etat"] = "attente" });
+                core.Attend(this);
+                Task.Delay(TimeSpan.FromSeconds(60)).ContinueWith(_ => Repondre("sans-reponse"));
+            }
             else Ouvrir();
         }
 
-        internal void Repondre(bool oui)
+        internal void Repondre(bool oui) => Repondre(oui ? "accepte" : "refuse");
+
+        void Repondre(string etat)
         {
-            if (!EnAttente) return;
-            EnAttente = false;
-            if (oui) Ouvrir();
-            else { fin = true; Dire(Msg.Accord, new Json { ["etat"] = "refuse" }); canal.FermerProprement(); }
+            lock (canal) { if (!EnAttente) return; EnAttente = false; }
+            if (etat == "accepte") Ouvrir();
+            else { fin = true; Dire(Msg.Accord, new Json { ["etat"] = etat }); canal.FermerProprement(); }
         }
 
         void Ouvrir()
@@ -202,12 +250,15 @@ namespace Onyx
         public void Remplacer(IAgent nouveau)
         {
             var ancien = agent;
+            bool pret = nouveau.Preparer();
+            // Sans le nouvel agent (élévation refusée), l'ancien reste en place.
+            if (!pret && ancien != null) { nouveau.Dispose(); Avis("Les droits d'administrateur n'ont pas été accordés sur ce poste."); return; }
             if (ancien != null) Droits = true;
             nouveau.Sortie += (m, p) => canal.Envoyer(m, p);
             nouveau.Perdu += () => Couper("capture");
             agent = nouveau;
             ancien?.Dispose();
-            if (nouveau.Preparer()) nouveau.Demarrer();
+            if (pret) nouveau.Demarrer();
             core.Actualiser();
         }
 
@@ -230,7 +281,7 @@ namespace Onyx
             {
                 case Msg.Depart: fin = true; canal.Fermer("fin"); break;
                 case Msg.Chat: core.Message(this, new Lecteur(m, 1).Json().Texte("texte", "")); break;
-                case Msg.Commande: Commande(new Lecteur(m, 1).Json()); break;
+                case Msg.Commande: Commande(m, new Lecteur(m, 1).Json()); break;
                 case Msg.Fichier: Fichier(new Lecteur(m, 1).Json()); break;
                 case Msg.FichierDonnees: fichiers.Donnees(m); break;
                 case Msg.FichierAccuse: fichiers.Accuse(m); break;
@@ -238,13 +289,15 @@ namespace Onyx
             }
         }
 
-        void Commande(Json j)
+        void Commande(byte[] m, Json j)
         {
             switch (j.Texte("cmd", ""))
             {
-                case "redemarrer": Couper("redemarrage"); Machine.Redemarrer(); break;
-                case "verrouiller": Machine.LockWorkStation(); break;
-                case "lancer": var e = Machine.Lancer(j.Texte("quoi", "")); if (e != null) Avis(e); break;
+                case "redemarrer": core.Redemarrage(this); Couper("redemarrage"); Machine.Redemarrer(); break;
+                // Verrouiller et lancer agissent sur le bureau de l'utilisateur : l'agent y est, même quand le service ne l'est pas.
+                case "verrouiller": case "lancer": agent?.Entree(m); break;
+                // Seul un service, en session 0, peut déclencher Ctrl+Alt+Suppr ; ailleurs, l'agent le demande au renfort.
+                case "ctrlaltsuppr": if (core.EstService) Processus.CtrlAltSuppr(); else agent?.Entree(m); break;
                 case "droits": core.DemanderDroits?.Invoke(this); break;
                 case "maj": core.DemanderMiseAJour?.Invoke(this); break;
             }
@@ -300,7 +353,7 @@ namespace Onyx
         }
     }
 
-    /// <summary>L'agent dans ce processus : l'écran par Diffuseur, le curseur, la souris par SendInput.</summary>
+    /// <summary>L'agent dans ce processus : l'écran par Diffuseur, le curseur, la souris et le clavier par SendInput, les commandes sur le bureau de l'utilisateur.</summary>
     public sealed class AgentPoste : IAgent
     {
         readonly Diffuseur diffuseur = new Diffuseur();
@@ -314,11 +367,16 @@ namespace Onyx
         public AgentPoste()
         {
             diffuseur.Sortie += (m, p) => { Sortie?.Invoke(m, p); if ((Msg)m[0] == Msg.Arret) Perdu?.Invoke(); };
+            diffuseur.EcransChanges += () => Sortie?.Invoke(new Ecrivain(Msg.Ecrans, 1).U8(diffuseur.Ecrans.Count).Fin(), Priorite.Normale);
+            diffuseur.BureauProtege += oui => Avis(oui ? "Le poste montre un écran protégé de Windows : l'image reviendra ensuite." : "L'écran du poste est de nouveau visible.");
+            diffuseur.EcranMuet += oui => Avis(oui ? "L'écran du poste ne donne plus d'image." : "L'image du poste est revenue.");
             curseur = new Timer(_ => Curseur());
         }
 
         public bool Preparer() => true;
         public void Demarrer() { diffuseur.Demarrer(); curseur.Change(30, 30); }
+
+        void Avis(string texte) => Sortie?.Invoke(Ecrivain.Json(Msg.Avis, new Json { ["texte"] = texte }), Priorite.Normale);
 
         Rect32 Zone { get { var e = diffuseur.Ecrans; int i = diffuseur.Ecran; return i < e.Count ? e[i].Zone : default; } }
 
@@ -347,7 +405,8 @@ namespace Onyx
                 case Msg.SourisPos: Souris(l.U16(), l.U16(), 0x0001); break;
                 case Msg.SourisBouton:
                     int b = l.U8(); bool bas = l.U8() != 0;
-                    Souris(l.U16(), l.U16(), 0x0001 | (b == 0 ? 0x0002 : b == 1 ? 0x0008 : 0x0020) << (bas ? 0 : 1));
+                    // 3 et 4 sont les boutons latéraux : XBUTTON1 et XBUTTON2.
+                    Souris(l.U16(), l.U16(), 0x0001 | (b == 0 ? 0x0002 : b == 1 ? 0x0008 : b == 2 ? 0x0020 : 0x0080) << (bas ? 0 : 1), b >= 3 ? b - 2 : 0);
                     break;
                 case Msg.Molette:
                     int v = (short)l.U16(), hz = (short)l.U16();
@@ -358,21 +417,60 @@ namespace Onyx
                 case Msg.ImageCle: diffuseur.ToutRenvoyer(); formeEnvoyee = IntPtr.Zero; break;
                 case Msg.Accuse: diffuseur.Accuse(l.U32(), l.U16()); break;
                 case Msg.Mode: diffuseur.Mode(l.Json().Texte("mode", "auto")); break;
+                case Msg.Touche: Touche(l.U16(), l.U16(), l.U8()); break;
+                case Msg.Verrous: Verrous(l.U8()); break;
+                case Msg.Commande: Commande(l.Json()); break;
             }
         }
 
+        void Commande(Json j)
+        {
+            switch (j.Texte("cmd", ""))
+            {
+                case "verrouiller": Machine.LockWorkStation(); break;
+                case "lancer": var e = Machine.Lancer(j.Texte("quoi", "")); if (e != null) Avis(e); break;
+                case "ctrlaltsuppr":
+                    // Le renfort, service en session 0, attend cet événement pour déclencher la combinaison.
+                    if (EventWaitHandle.TryOpenExisting(Renfort.EvenementSas, out var sas)) using (sas) sas.Set();
+                    else Avis("Ctrl+Alt+Suppr demande les droits d'administrateur sur ce poste.");
+                    break;
+            }
+        }
+
+        /// <summary>Par le code de balayage quand il est connu : la disposition du clavier du poste s'applique.</summary>
+        static void Touche(int vk, int balayage, int drapeaux)
+        {
+            Bureau.Suivre(out _);
+            var e = new[] { new SaisieClavier { Type = 1, C = new EntreeClavier { Vk = (short)vk, Balayage = (short)balayage, Drapeaux = (drapeaux & 3) | (balayage != 0 ? 0x0008 : 0) } } };
+            SendInput(1, e, Marshal.SizeOf(typeof(SaisieClavier)));
+        }
+
+        /// <summary>Met Verr. Maj (1), Verr. Num (2) et Arrêt défil (4) dans l'état du technicien.</summary>
+        static void Verrous(int etat)
+        {
+            foreach (var (bit, vk) in new[] { (1, 0x14), (2, 0x90), (4, 0x91) })
+                if (((GetKeyState(vk) & 1) != 0) != ((etat & bit) != 0))
+                {
+                    int etendue = vk == 0x90 ? 1 : 0;
+                    Touche(vk, 0, etendue);
+                    Touche(vk, 0, etendue | 2);
+                }
+        }
+
         /// <summary>rx, ry : la position dans l'écran diffusé, sur 65536 ; SendInput veut le bureau virtuel entier.</summary>
-        void Souris(int rx, int ry, int drapeaux)
+        void Souris(int rx, int ry, int drapeaux, int donnee = 0)
         {
             var z = Zone;
             if (z.L <= 0) return;
             int vx = GetSystemMetrics(76), vy = GetSystemMetrics(77), vl = Math.Max(1, GetSystemMetrics(78)), vh = Math.Max(1, GetSystemMetrics(79));
             int x = z.G + (int)((long)rx * z.L >> 16), y = z.Ht + (int)((long)ry * z.H >> 16);
-            Envoyer((int)((x - vx) * 65535L / (vl - 1)), (int)((y - vy) * 65535L / (vh - 1)), 0, drapeaux | 0x8000 | 0x4000);
+            Envoyer((int)((x - vx) * 65535L / (vl - 1)), (int)((y - vy) * 65535L / (vh - 1)), donnee, drapeaux | 0x8000 | 0x4000);
         }
 
+        /// <summary>Sur le bureau qui reçoit les entrées, comme la capture : l'écran sécurisé aussi.</summary>
         static void Envoyer(int x, int y, int donnee, int drapeaux)
         {
+            Bureau.Suivre(out _);
             var e = new[] { new Saisie { Type = 0, S = new EntreeSouris { X = x, Y = y, Donnee = donnee, Drapeaux = drapeaux } } };
             SendInput(1, e, Marshal.SizeOf(typeof(Saisie)));
         }
@@ -383,7 +481,12 @@ namespace Onyx
         struct EntreeSouris { public int X, Y, Donnee, Drapeaux, Temps; public IntPtr Extra; }
         /// <summary>INPUT : le MOUSEINPUT suit le type à l'alignement d'un pointeur.</summary>
         struct Saisie { public int Type; public EntreeSouris S; }
+        /// <summary>KEYBDINPUT, complété à la taille du MOUSEINPUT pour que SendInput reçoive la taille d'un INPUT.</summary>
+        struct EntreeClavier { public short Vk, Balayage; public int Drapeaux, Temps; public IntPtr Extra; int reserve1, reserve2; }
+        struct SaisieClavier { public int Type; public EntreeClavier C; }
         [DllImport("user32.dll")] static extern int SendInput(int n, Saisie[] e, int taille);
+        [DllImport("user32.dll")] static extern int SendInput(int n, SaisieClavier[] e, int taille);
+        [DllImport("user32.dll")] static extern short GetKeyState(int vk);
         [DllImport("user32.dll")] static extern int GetSystemMetrics(int i);
     }
 }

@@ -18,7 +18,11 @@ namespace Onyx
         SourisPos, SourisBouton, Molette, ChoixEcran, Mode, Reglage,
         Battement = 14,
         Verrous = 16, Commande, Infos, Accord, Fin, Depart, Arret,
-        Fichier, FichierDonnees, FichierAccuse, Chat, Avis
+        Fichier, FichierDonnees, FichierAccuse, Chat, Avis,
+        /// <summary>Une touche du technicien : U16 code virtuel, U16 code de balayage, U8 drapeaux (1 étendue, 2 relâchée).</summary>
+        Touche,
+        /// <summary>Le nombre d'écrans du poste, sur un U8.</summary>
+        Ecrans
     }
 
     /// <summary>Une file par valeur : Canal sert toujours la plus basse d'abord.</summary>

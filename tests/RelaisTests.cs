@@ -78,9 +78,9 @@ public class RelaisTests : IClassFixture<RelaisLocal>
 
     static async Task<ClientRelais> Connecte(string identifiant) => await Creer(identifiant, await Invitation());
 
-    PosteCore Poste(AgentEssai agent)
+    PosteCore Poste(AgentEssai agent, string identite = null)
     {
-        var p = new PosteCore(new Identite(Path.Combine(relais.Dossier, Guid.NewGuid().ToString("N"))), false, s => agent);
+        var p = new PosteCore(new Identite(identite ?? Path.Combine(relais.Dossier, Guid.NewGuid().ToString("N"))), false, s => agent);
         p.Demarrer();
         Attendre.Que(() => p.Numero != 0 && p.Relais == EtatRelais.EnLigne);
         return p;
@@ -106,6 +106,9 @@ public class RelaisTests : IClassFixture<RelaisLocal>
             Assert.Equal(Msg.Ecran, (Msg)ecran[0]);
             s.Envoyer(new Ecrivain(Msg.SourisPos, 4).U16(100).U16(200).Fin());
             Attendre.Que(() => agent.Entrees.Any(m => (Msg)m[0] == Msg.SourisPos));
+            // Lancer agit sur le bureau de l'utilisateur : la commande passe à l'agent.
+            s.Commande("lancer", "taches");
+            Attendre.Que(() => agent.Entrees.Any(m => (Msg)m[0] == Msg.Commande && new Lecteur(m, 1).Json().Texte("quoi", "") == "taches"));
             poste.EnvoyerChat(poste.Sessions[0].Id, "bonjour");
             Attendre.Que(() => recus.Any(m => (Msg)m[0] == Msg.Chat && new Lecteur(m, 1).Json().Texte("texte", "") == "bonjour"));
 
@@ -135,17 +138,65 @@ public class RelaisTests : IClassFixture<RelaisLocal>
         }
     }
 
+    static SessionTech Essayer(ClientRelais tech, PosteCore poste, string code)
+    {
+        var s = new SessionTech(tech, poste.Numero, null, "code", code);
+        s.Demarrer();
+        Attendre.Que(() => s.Etat == EtatTech.Finie || s.Etat == EtatTech.Active);
+        return s;
+    }
+
     [Fact]
-    public async Task UnMauvaisCodeEstRefuse()
+    public async Task UnMauvaisCodeEstRefuseEtLeCinquiemeBloqueLeCodeQuiChange()
     {
         using (var poste = Poste(new AgentEssai()))
         using (var tech = await Connecte("second"))
-        using (var s = new SessionTech(tech, poste.Numero, null, "code", poste.Code == "000000" ? "111111" : "000000"))
         {
-            s.Demarrer();
-            Attendre.Que(() => s.Etat == EtatTech.Finie);
-            Assert.True(s.CodeRefuse);
+            var premier = poste.Code;
+            string faux = premier == "000000" ? "111111" : "000000";
+            for (int i = 0; i < 4; i++) using (var s = Essayer(tech, poste, faux)) Assert.True(s.CodeRefuse);
+            Assert.Equal(premier, poste.Code);
             Assert.Empty(poste.Sessions);
+            using (Essayer(tech, poste, faux)) Attendre.Que(() => poste.Code != premier);
+            using (var s = Essayer(tech, poste, poste.Code))
+                Assert.Equal("Trop de mauvais codes. Le poste en a affiché un nouveau, réessayez dans deux minutes.", s.Texte);
+        }
+    }
+
+    [Fact]
+    public async Task UnQuatriemeTechnicienEstRefuse()
+    {
+        using (var poste = Poste(new AgentEssai()))
+        using (var tech = await Connecte("sixieme"))
+        {
+            var ouvertes = Enumerable.Range(0, 3).Select(_ => Essayer(tech, poste, poste.Code)).ToList();
+            Assert.All(ouvertes, s => Assert.Equal(EtatTech.Active, s.Etat));
+            using (var s = Essayer(tech, poste, poste.Code))
+                Assert.Equal("Trois personnes sont déjà connectées à ce poste.", s.Texte);
+            ouvertes.ForEach(s => s.Dispose());
+        }
+    }
+
+    [Fact]
+    public async Task UnRedemarrageGardeLaSessionQueLeProgrammeSuivantReprend()
+    {
+        var identite = Path.Combine(relais.Dossier, Guid.NewGuid().ToString("N"));
+        var poste = Poste(new AgentEssai(), identite);
+        using (var tech = await Connecte("septieme"))
+        using (var s = Essayer(tech, poste, poste.Code))
+        {
+            s.Commande("redemarrer");
+            Attendre.Que(() => s.Etat == EtatTech.Reprise);
+            // Tant que l'ancien programme tourne, la reprise patiente.
+            await Task.Delay(2500);
+            Assert.Equal(EtatTech.Reprise, s.Etat);
+            poste.Dispose();
+            using (var suivant = Poste(new AgentEssai(), identite))
+            {
+                Attendre.Que(() => s.Etat == EtatTech.Active || s.Etat == EtatTech.Finie, 60000);
+                Assert.True(s.Etat == EtatTech.Active, s.Texte);
+                Assert.Single(suivant.Sessions);
+            }
         }
     }
 
