@@ -1,15 +1,19 @@
 /*
  * The technician's window for one session: the workstation's screen in a SurfaceVideo that sends
- * the mouse back, a bar with the state, the commands and the end button, and a side panel with the
+ * the mouse back, and the keyboard while it has the focus; a bar with the state, the commands
+ * (Ctrl+Alt+Del, lock and the administration shortcuts in one menu) and the end button; a bar for
+ * the view (mode, screen, view only, real size); and a side panel with the machine details, the
  * chat and the workstation's files (GestionFichiers). Messages from the session go to the panel
  * they belong to, everything else to the screen.
  */
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using System.Windows.Interop;
 
 namespace Onyx
 {
@@ -24,7 +28,23 @@ namespace Onyx
         readonly ScrollViewer defil = new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Height = 220 };
         readonly TextBlock dossier = new TextBlock { TextTrimming = TextTrimming.CharacterEllipsis };
         readonly ListBox liste = new ListBox { Height = 240 };
+        readonly ComboBox ecrans = new ComboBox { Width = 110, Margin = new Thickness(8, 0, 0, 0) };
+        readonly TextBlock details = new TextBlock();
+        /// <summary>Les touches enfoncées là-bas, relâchées quand l'écran perd le clavier.</summary>
+        readonly HashSet<(int Vk, int Balayage, int Etendue)> enfoncees = new HashSet<(int, int, int)>();
+        bool clavier;
         string actuel = "";
+
+        static readonly string[] Modes = { "auto", "fluide", "net" };
+        /// <summary>Les raccourcis d'administration que Machine.Lancer connaît.</summary>
+        static readonly (string Texte, string Cle)[] Raccourcis =
+        {
+            ("Gestionnaire des tâches", "taches"), ("Paramètres", "parametres"), ("Applications", "applications"),
+            ("Windows Update", "maj"), ("Réseau", "reseau"), ("Panneau de configuration", "panneau"),
+            ("Gestionnaire de périphériques", "peripheriques"), ("Gestion des disques", "disques"), ("Services", "services"),
+            ("Observateur d'événements", "evenements"), ("Éditeur du Registre", "registre"), ("Invite de commandes", "invite"),
+            ("PowerShell", "powershell"), ("Explorateur", "explorateur"), ("Informations système", "systeme"),
+        };
 
         public FenetreSession(Appli appli, SessionTech s)
         {
@@ -35,6 +55,7 @@ namespace Onyx
             Width = 1280; Height = 800;
             etat.Style = (Style)FindResource("Corps");
             dossier.Style = (Style)FindResource("Discret");
+            details.Style = (Style)FindResource("Discret");
             defil.Content = bulles;
 
             fichiers = new GestionFichiers((m, p) => session.Envoyer(m, p));
@@ -43,17 +64,35 @@ namespace Onyx
             fichiers.Termine += t => Dispatcher.BeginInvoke(new Action(() => etat.Text = t.Nom + (t.Erreur == null ? " : transféré" : " : " + t.Erreur)));
             surface.Envoi += m => session.Envoyer(m, Priorite.Haute);
             surface.Panne += t => Dispatcher.BeginInvoke(new Action(() => etat.Text = "Affichage impossible : " + t));
+            surface.Focalisee += Clavier;
+            ComponentDispatcher.ThreadFilterMessage += Touche;
 
             var barre = new DockPanel { Margin = new Thickness(8) };
             var terminer = Bouton("Terminer", "Danger", () => Close());
             DockPanel.SetDock(terminer, Dock.Right);
             barre.Children.Add(terminer);
             var commandes = new StackPanel { Orientation = Orientation.Horizontal };
-            foreach (var (texte, cmd) in new[] { ("Redémarrer", "redemarrer"), ("Droits administrateur", "droits"), ("Mettre à jour Onyx", "maj"), ("Gestionnaire des tâches", "lancer") })
+            foreach (var (texte, cmd) in new[] { ("Redémarrer", "redemarrer"), ("Droits administrateur", "droits"), ("Mettre à jour Onyx", "maj"), ("Gestionnaire des tâches", "lancer"), ("Ctrl+Alt+Suppr", "ctrlaltsuppr") })
                 commandes.Children.Add(Bouton(texte, "Secondaire", () => session.Commande(cmd, cmd == "lancer" ? "taches" : null)));
+            var outils = new ContextMenu();
+            outils.Items.Add(Element("Verrouiller le poste", () => session.Commande("verrouiller")));
+            outils.Items.Add(new Separator());
+            foreach (var (texte, cle) in Raccourcis) outils.Items.Add(Element(texte, () => session.Commande("lancer", cle)));
+            var menu = Bouton("Outils", "Secondaire", () => outils.IsOpen = true);
+            menu.ContextMenu = outils;
+            commandes.Children.Add(menu);
             DockPanel.SetDock(commandes, Dock.Right);
             barre.Children.Add(commandes);
             barre.Children.Add(etat);
+
+            var vue = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(8, 0, 8, 8) };
+            var mode = new ComboBox { Width = 130, ItemsSource = new[] { "Automatique", "Fluide", "Net" }, SelectedIndex = Math.Max(0, Array.IndexOf(Modes, s.ModeActuel)) };
+            mode.SelectionChanged += (_, __) => session.Mode(Modes[mode.SelectedIndex]);
+            ecrans.SelectionChanged += (_, __) => { if (ecrans.SelectedIndex >= 0) session.ChoisirEcran(ecrans.SelectedIndex); };
+            vue.Children.Add(mode);
+            vue.Children.Add(ecrans);
+            vue.Children.Add(Case("Voir seulement", v => surface.SansControle = v));
+            vue.Children.Add(Case("Taille réelle", v => surface.TailleReelle = v));
 
             var saisie = new TextBox { Margin = new Thickness(0, 6, 0, 0) };
             saisie.KeyDown += (_, e) =>
@@ -65,7 +104,9 @@ namespace Onyx
             };
             liste.MouseDoubleClick += (_, __) => Ouvrir(liste.SelectedItem as ListBoxItem);
             var panneau = new StackPanel { Width = 300, Margin = new Thickness(8) };
-            panneau.Children.Add(new TextBlock { Text = "Discussion", Style = (Style)FindResource("SousTitre") });
+            panneau.Children.Add(new TextBlock { Text = "Poste", Style = (Style)FindResource("SousTitre") });
+            panneau.Children.Add(details);
+            panneau.Children.Add(new TextBlock { Text = "Discussion", Style = (Style)FindResource("SousTitre"), Margin = new Thickness(0, 16, 0, 0) });
             panneau.Children.Add(defil);
             panneau.Children.Add(saisie);
             panneau.Children.Add(new TextBlock { Text = "Fichiers du poste", Style = (Style)FindResource("SousTitre"), Margin = new Thickness(0, 16, 0, 4) });
@@ -78,15 +119,18 @@ namespace Onyx
 
             var racine = new DockPanel();
             DockPanel.SetDock(barre, Dock.Top);
+            DockPanel.SetDock(vue, Dock.Top);
             DockPanel.SetDock(panneau, Dock.Right);
             racine.Children.Add(barre);
+            racine.Children.Add(vue);
             racine.Children.Add(panneau);
             racine.Children.Add(surface);
             Content = racine;
 
             session.EtatChange += () => Dispatcher.BeginInvoke(new Action(Actualiser));
             session.Recu += Recevoir;
-            Closed += (_, __) => { session.Terminer(); fichiers.Dispose(); appli.SessionFermee(this); };
+            session.InfosChange += () => Dispatcher.BeginInvoke(new Action(() => details.Text = Details(session.Infos)));
+            Closed += (_, __) => { ComponentDispatcher.ThreadFilterMessage -= Touche; session.Terminer(); fichiers.Dispose(); appli.SessionFermee(this); };
             Actualiser();
         }
 
@@ -95,6 +139,60 @@ namespace Onyx
             var b = new Button { Content = texte, Style = (Style)FindResource(style), Margin = new Thickness(4, 0, 0, 0) };
             b.Click += (_, __) => a();
             return b;
+        }
+
+        MenuItem Element(string texte, Action a)
+        {
+            var m = new MenuItem { Header = texte };
+            m.Click += (_, __) => a();
+            return m;
+        }
+
+        CheckBox Case(string texte, Action<bool> a)
+        {
+            var c = new CheckBox { Content = texte, Foreground = (System.Windows.Media.Brush)FindResource("Texte"), VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(12, 0, 0, 0) };
+            c.Click += (_, __) => a(c.IsChecked == true);
+            return c;
+        }
+
+        /// <summary>Le clavier va au poste tant que l'écran a le focus ; à la perte, ce qui reste enfoncé là-bas est relâché.</summary>
+        void Clavier(bool oui)
+        {
+            clavier = oui;
+            if (oui)
+            {
+                int verrous = (Keyboard.IsKeyToggled(Key.CapsLock) ? 1 : 0) | (Keyboard.IsKeyToggled(Key.NumLock) ? 2 : 0) | (Keyboard.IsKeyToggled(Key.Scroll) ? 4 : 0);
+                session.Envoyer(new Ecrivain(Msg.Verrous, 1).U8(verrous).Fin());
+                return;
+            }
+            foreach (var t in enfoncees) session.Envoyer(new Ecrivain(Msg.Touche, 5).U16(t.Vk).U16(t.Balayage).U8(t.Etendue | 2).Fin());
+            enfoncees.Clear();
+        }
+
+        /// <summary>Hors « voir seulement », WM_KEYDOWN, WM_KEYUP, WM_SYSKEYDOWN et WM_SYSKEYUP partent au poste, et pas à cette fenêtre (Alt+F4 compris).</summary>
+        void Touche(ref MSG m, ref bool traite)
+        {
+            if (!clavier || surface.SansControle || m.message != 0x100 && m.message != 0x101 && m.message != 0x104 && m.message != 0x105) return;
+            long lp = (long)m.lParam;
+            var t = (Vk: (int)m.wParam & 0xFFFF, Balayage: (int)(lp >> 16) & 0xFF, Etendue: (int)(lp >> 24) & 1);
+            bool haut = m.message == 0x101 || m.message == 0x105;
+            if (haut) enfoncees.Remove(t); else enfoncees.Add(t);
+            session.Envoyer(new Ecrivain(Msg.Touche, 5).U16(t.Vk).U16(t.Balayage).U8(t.Etendue | (haut ? 2 : 0)).Fin());
+            traite = true;
+        }
+
+        static string Details(Json j)
+        {
+            var ip = j.TryGetValue("ip", out var v) && v is IEnumerable<object> l ? l.OfType<string>() : Enumerable.Empty<string>();
+            return string.Join("\n", new[]
+            {
+                j.Texte("nom", "") + (j.Texte("utilisateur", "") != "" ? " · " + j.Texte("utilisateur", "") : ""),
+                j.Texte("systeme", "") + " (" + j.Texte("build", "") + ")",
+                j.Texte("modele", ""),
+                j.Texte("processeur", "") + " · " + j.Entier("coeurs", 0) + " cœurs",
+                "Mémoire : " + Texte.Octets(j.Nombre("memoireLibre", 0)) + " libres sur " + Texte.Octets(j.Nombre("memoire", 0)),
+            }.Concat(j.Liste("disques").Select(d => d.Texte("nom", "") + " : " + Texte.Octets(d.Nombre("libre", 0)) + " libres sur " + Texte.Octets(d.Nombre("total", 0))))
+             .Concat(new[] { "IP : " + string.Join(", ", ip), "Allumé depuis " + Texte.Duree(TimeSpan.FromSeconds(j.Nombre("demarre", 0))), "Onyx " + j.Texte("version", "") }));
         }
 
         void Actualiser()
@@ -117,6 +215,16 @@ namespace Onyx
                 case Msg.Avis:
                     var avis = new Lecteur(m, 1).Json().Texte("texte", "");
                     Dispatcher.BeginInvoke(new Action(() => etat.Text = avis));
+                    break;
+                case Msg.Ecrans:
+                    int n = new Lecteur(m, 1).U8();
+                    Dispatcher.BeginInvoke(new Action(() =>
+                    {
+                        if (ecrans.Items.Count == n) return;
+                        int choisi = ecrans.SelectedIndex;
+                        ecrans.ItemsSource = Enumerable.Range(1, n).Select(i => "Écran " + i).ToList();
+                        ecrans.SelectedIndex = Math.Min(Math.Max(0, choisi), n - 1);
+                    }));
                     break;
                 default: surface.Recevoir(m); break;
             }
