@@ -165,7 +165,7 @@ namespace Onyx
                 session.Envoyer(new Ecrivain(Msg.Verrous, 1).U8(verrous).Fin());
                 return;
             }
-            foreach (var t in enfoncees) session.Envoyer(new Ecrivain(Msg.Touche, 5).U16(t.Vk).U16(t.Balayage).U8(t.Etendue | 2).Fin());
+            foreach (var t in enfoncees) Frapper(t, true);
             enfoncees.Clear();
         }
 
@@ -177,9 +177,12 @@ namespace Onyx
             var t = (Vk: (int)m.wParam & 0xFFFF, Balayage: (int)(lp >> 16) & 0xFF, Etendue: (int)(lp >> 24) & 1);
             bool haut = m.message == 0x101 || m.message == 0x105;
             if (haut) enfoncees.Remove(t); else enfoncees.Add(t);
-            session.Envoyer(new Ecrivain(Msg.Touche, 5).U16(t.Vk).U16(t.Balayage).U8(t.Etendue | (haut ? 2 : 0)).Fin());
+            Frapper(t, haut);
             traite = true;
         }
+
+        void Frapper((int Vk, int Balayage, int Etendue) t, bool haut) =>
+            session.Envoyer(new Ecrivain(Msg.Touche, 5).U16(t.Vk).U16(t.Balayage).U8(t.Etendue | (haut ? 2 : 0)).Fin());
 
         static string Details(Json j)
         {
