@@ -231,9 +231,12 @@ namespace Onyx
             foreach (string f in Directory.GetFiles(Config.DossierProgramme, "*.ancien")) { try { File.Delete(f); } catch (Exception) { } }
             // When the running program is already the installed one, there is nothing to copy and
             // the rest only refreshes shortcuts and registry.
-            if (!Config.EstInstalle) Remplacer(Config.Executable, Config.ProgrammeInstalle);
-            // Les réglages (l'adresse du relais) suivent le programme ; une mise à jour sans eux garde ceux en place.
-            if (!Config.EstInstalle && File.Exists(Config.Executable + ".config")) File.Copy(Config.Executable + ".config", Config.ProgrammeInstalle + ".config", true);
+            if (!Config.EstInstalle)
+            {
+                Remplacer(Config.Executable, Config.ProgrammeInstalle);
+                // Les réglages (l'adresse du relais) suivent le programme ; une mise à jour sans eux garde ceux en place.
+                if (File.Exists(Config.Executable + ".config")) File.Copy(Config.Executable + ".config", Config.ProgrammeInstalle + ".config", true);
+            }
             DeleteFile(Config.ProgrammeInstalle + ":Zone.Identifier"); // fichier téléchargé : SmartScreen bloquerait le démarrage du service
             Raccourci(RaccourciMenu);
             if (bureau) Raccourci(RaccourciBureau);

@@ -319,7 +319,7 @@ sealed class Relais
                 Revoquer(l.Compte, l.Jeton);
                 break;
             case "inviter":
-                var code = string.Join("-", Convert.ToHexString(RandomNumberGenerator.GetBytes(6)).Chunk(4).Select(c => new string(c)));
+                var code = string.Join("-", Hasard(6).ToUpperInvariant().Chunk(4).Select(c => new string(c)));
                 Table("invitations")[code] = true;
                 ok["code"] = code;
                 break;
