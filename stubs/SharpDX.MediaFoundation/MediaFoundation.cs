@@ -16,9 +16,19 @@ namespace SharpDX.MediaFoundation
         public static void Startup(bool lite) => MediaFoundationApi.Startup();
     }
 
+    /// <summary>
+    /// Methods must stay in this exact order, because COM interop calls them by position in the
+    /// vtable. Unused methods are still declared to keep the later slots correct.
+    /// </summary>
     [ComImport, Guid("901db4c7-31ce-41a2-85dc-8fa0bf41b8da"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
     public interface ICodecAPI
     {
+        void IsSupported(ref Guid api);
+        void IsModifiable(ref Guid api);
+        void GetParameterRange(ref Guid api, out object min, out object max, out object pas);
+        void GetParameterValues(ref Guid api, out IntPtr valeurs, out int nombre);
+        void GetDefaultValue(ref Guid api, out object valeur);
+        void GetValue(ref Guid api, out object valeur);
         void SetValue(ref Guid api, ref object valeur);
     }
 
