@@ -8,7 +8,6 @@ using System;
 using System.Collections.Generic;
 using System.Configuration;
 using System.IO;
-using System.Linq;
 using System.Net;
 using System.Security.AccessControl;
 using System.Security.Cryptography;
@@ -171,7 +170,7 @@ namespace Onyx
                 return new MiseAJour
                 {
                     VersionTexte = j.Texte("version", ""), Taille = j.Long("taille", 0), Fichier = j.Texte("fichier", ""),
-                    Nouveautes = j.TryGetValue("nouveautes", out var n) && n is IEnumerable<object> l ? l.OfType<string>().ToList() : new List<string>()
+                    Nouveautes = j.Textes("nouveautes")
                 };
             }
         }

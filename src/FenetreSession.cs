@@ -186,7 +186,6 @@ namespace Onyx
 
         static string Details(Json j)
         {
-            var ip = j.TryGetValue("ip", out var v) && v is IEnumerable<object> l ? l.OfType<string>() : Enumerable.Empty<string>();
             return string.Join("\n", new[]
             {
                 j.Texte("nom", "") + (j.Texte("utilisateur", "") != "" ? " · " + j.Texte("utilisateur", "") : ""),
@@ -195,7 +194,7 @@ namespace Onyx
                 j.Texte("processeur", "") + " · " + j.Entier("coeurs", 0) + " cœurs",
                 "Mémoire : " + Texte.Octets(j.Nombre("memoireLibre", 0)) + " libres sur " + Texte.Octets(j.Nombre("memoire", 0)),
             }.Concat(j.Liste("disques").Select(d => d.Texte("nom", "") + " : " + Texte.Octets(d.Nombre("libre", 0)) + " libres sur " + Texte.Octets(d.Nombre("total", 0))))
-             .Concat(new[] { "IP : " + string.Join(", ", ip), "Allumé depuis " + Texte.Duree(TimeSpan.FromSeconds(j.Nombre("demarre", 0))), "Onyx " + j.Texte("version", "") }));
+             .Concat(new[] { "IP : " + string.Join(", ", j.Textes("ip")), "Allumé depuis " + Texte.Duree(TimeSpan.FromSeconds(j.Nombre("demarre", 0))), "Onyx " + j.Texte("version", "") }));
         }
 
         void Actualiser()

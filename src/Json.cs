@@ -20,7 +20,9 @@ namespace Onyx
         public long Long(string cle, long defaut) => (long)Nombre(cle, defaut);
         public bool Vrai(string cle) => TryGetValue(cle, out var v) && v is bool b && b;
         public Json Objet(string cle) => TryGetValue(cle, out var v) ? v as Json : null;
-        public List<Json> Liste(string cle) => TryGetValue(cle, out var v) && v is IEnumerable l && !(v is string) ? l.OfType<Json>().ToList() : new List<Json>();
+        public List<Json> Liste(string cle) => Elements<Json>(cle);
+        public List<string> Textes(string cle) => Elements<string>(cle);
+        List<T> Elements<T>(string cle) => TryGetValue(cle, out var v) && v is IEnumerable l && !(v is string) ? l.OfType<T>().ToList() : new List<T>();
 
         public byte[] Octets() => Encoding.UTF8.GetBytes(ToString());
 
