@@ -265,9 +265,10 @@ public sealed class Appli : IDisposable {
     /// </summary>
     async void MajDemandee(SessionPoste s) {
         // Checks again first so MiseAJourPrete reflects the server now. The technician is told
-        // through the session before installation and, if it fails, after it; no progress or
-        // cancellation is offered.
-        await ChercherMaj();
+        // through the session when the check fails, before installation and, if it fails, after
+        // it; no progress or cancellation is offered.
+        var echec = await ChercherMaj();
+        if (echec != null) { s.Avis("La recherche de mise à jour a échoué sur ce poste : " + echec); return; }
         if (MiseAJourPrete == null) { s.Avis("Onyx est déjà à jour sur ce poste."); return; }
         s.Avis("Mise à jour d'Onyx en cours sur ce poste.");
         var erreur = await Installer(MiseAJourPrete, (_, __) => { }, null, CancellationToken.None);

@@ -325,6 +325,7 @@ namespace Onyx
             var serveur = TubeMessages.Serveur(nom, 0);
             try
             {
+                processus?.Dispose();
                 processus = lancer(nom);
                 var connexion = serveur.WaitForConnectionAsync();
                 var fin = Environment.TickCount + (suivreSession ? 10000 : 90000);
@@ -338,7 +339,12 @@ namespace Onyx
                 }
             }
             catch (Exception ex)
-            { Journal.Erreur("lancement de l'agent", ex is System.AggregateException a ? a.InnerException : ex); serveur.Dispose(); return false; }
+            {
+                Journal.Erreur("lancement de l'agent", ex is System.AggregateException a ? a.InnerException : ex); serveur.Dispose();
+                // A helper that did not answer in time is ended, not left behind.
+                try { if (processus != null && !processus.HasExited) processus.Kill(); } catch (Exception) { }
+                return false;
+            }
 
             var t = new TubeMessages(serveur);
             t.Recu += (m, p) => Sortie?.Invoke(m, p);

@@ -291,8 +291,8 @@ namespace Onyx
 
 		unsafe void PreparerVideo(int nouvelle)
 		{
-			encodeur?.Dispose();
-			if (nv12 != null) Marshal.FreeHGlobal((IntPtr)nv12);
+			encodeur?.Dispose(); encodeur = null;
+			if (nv12 != null) { Marshal.FreeHGlobal((IntPtr)nv12); nv12 = null; }
 			echelle = nouvelle;
 			while (grille.L / echelle > MaxL || grille.H / echelle > MaxH) echelle *= 2;
 			if (echelle > 2) throw new NotSupportedException("Écran trop grand");

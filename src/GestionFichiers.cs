@@ -191,13 +191,16 @@ namespace Onyx
                 case "echec":
                     // An id found in arbres means a failed tree request, which has no Transfert
                     // and is only reported through Probleme.
-                    if (arbres.Remove(id)) Probleme?.Invoke(j.Texte("motif", ""));
+                    bool arbre;
+                    lock (verrou) arbre = arbres.Remove(id);
+                    if (arbre) Probleme?.Invoke(j.Texte("motif", ""));
                     else if (a != null) { moteur.Echec(id, j.Texte("motif", "")); Echouer(a.T, j.Texte("motif", "")); }
                     break;
                 case "arbre":
-                    if (arbres.TryGetValue(id, out string local))
+                    string local;
+                    lock (verrou) { if (arbres.TryGetValue(id, out local)) arbres.Remove(id); }
+                    if (local != null)
                     {
-                        arbres.Remove(id);
                         foreach (var e in j.Liste("elements"))
                             Recuperer(e.Texte("c", ""), e.Texte("r", ""), false, e.Long("t", 0), local);
                     }

@@ -70,6 +70,7 @@ float4 filtre(V i) : SV_Target {
         private readonly SharpDX.Direct3D11.Buffer constantes;
         private readonly SamplerState lisse;
         private readonly BlendState melange;
+        private readonly RasterizerState trace;
 
         /// <summary>
         /// The canvas is L×H, and plan holds the horizontally scaled picture at Zone.L×H. All of
@@ -183,7 +184,7 @@ float4 filtre(V i) : SV_Target {
             cx.PixelShader.SetSampler(0, lisse);
             // Culling is off, so the quad is drawn whatever its winding turns out to be after the
             // y flip in Dessiner.
-            cx.Rasterizer.State = new RasterizerState(carte, new RasterizerStateDescription
+            cx.Rasterizer.State = trace = new RasterizerState(carte, new RasterizerStateDescription
             { FillMode = FillMode.Solid, CullMode = CullMode.None, IsDepthClipEnabled = true });
         }
 
@@ -201,9 +202,11 @@ float4 filtre(V i) : SV_Target {
         {
             var src = System.Text.Encoding.ASCII.GetBytes(Nuanceurs);
             int hr = D3DCompile(src, (IntPtr)src.Length, null, IntPtr.Zero, IntPtr.Zero, entree, profil, 1 << 15, 0, out IntPtr code, out IntPtr erreurs);
+            // The message blob, warnings included, is released here.
+            using (var avis = erreurs == IntPtr.Zero ? null : new Blob(erreurs))
             if (hr < 0)
             {
-                string msg = erreurs == IntPtr.Zero ? hr.ToString("x") : new Blob(erreurs).Texte();
+                string msg = avis == null ? hr.ToString("x") : avis.Texte();
                 throw new InvalidOperationException("Nuanceur " + entree + " : " + msg);
             }
             // The blob is released once its bytes are copied into a managed array.
@@ -432,7 +435,8 @@ float4 filtre(V i) : SV_Target {
         public void Montrer() { }
 
         // Fond uni, puis la toile (directe ou en deux passes filtrées), puis le curseur.
-        public void Presenter()
+        // With montrer false the frame stays in the back buffer, unpresented.
+        public void Presenter(bool montrer = true)
         {
             // The back-buffer view is created lazily, after construction or after Redimensionner
             // or Lire released it.
@@ -491,7 +495,7 @@ float4 filtre(V i) : SV_Target {
                 }
             }
             // A sync interval of 0 presents without waiting for vertical blank.
-            chaine.Present(0, PresentFlags.None);
+            if (montrer) chaine.Present(0, PresentFlags.None);
         }
 
         // La boîte de la vue dans la fenêtre.
@@ -557,9 +561,10 @@ float4 filtre(V i) : SV_Target {
                 try
                 {
                     // The current view is released and Presenter runs again, drawing the frame
-                    // through a newly made view on the back buffer before the copy.
+                    // through a newly made view on the back buffer without presenting it: after
+                    // Present, a flip-discard back buffer holds nothing defined to copy.
                     var ancien = fenetre; fenetre = null; ancien.Dispose();
-                    Presenter();
+                    Presenter(false);
                     cx.CopyResource(vraie, tampon);
                     var db = cx.MapSubresource(tampon, 0, MapMode.Read, SharpDX.Direct3D11.MapFlags.None);
                     var sortie = new byte[l * h * 4];
@@ -592,7 +597,7 @@ float4 filtre(V i) : SV_Target {
             {
                 toile, plan, yTex, uvTex, curseurTex, toileCible, planCible, fenetre,
                 toileVue, planVue, yVue, uvVue, curseurVue, vs, psVideo, psDirecte, psCurseur, psFiltre,
-                constantes, lisse, melange, chaine, cx, carte
+                constantes, lisse, melange, trace, chaine, cx, carte
             })
                 if (o != null) o.Dispose();
         }

@@ -64,7 +64,8 @@ namespace Onyx
             using (var s = new ServiceController(nom))
             {
                 if (s.Status == ServiceControllerStatus.Running) return;
-                s.Start();
+                // A start already under way is waited for, not requested again.
+                if (s.Status != ServiceControllerStatus.StartPending) s.Start();
                 s.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(20));
             }
         }

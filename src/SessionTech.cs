@@ -140,7 +140,7 @@ namespace Onyx {
         Passer(EtatTech.Attente, "La personne doit accepter sur son écran");
       }
       suite = null; dejaVu = null;
-      if (resultat != "accepte") { if (reprise) return false; Finir(resultat == "refuse" ? "La personne a refusé la prise en main." : resultat == "sans-reponse" ? "Personne n'a répondu sur le poste." : "La connexion a été coupée avant l'ouverture."); return false; }
+      if (resultat != "accepte") { if (reprise) { c.Fermer("fin"); return false; } Finir(resultat == "refuse" ? "La personne a refusé la prise en main." : resultat == "sans-reponse" ? "Personne n'a répondu sur le poste." : "La connexion a été coupée avant l'ouverture."); return false; }
 
       if (!reprise) Debut = DateTime.Now;
       Envoyer(Ecrivain.Json(Msg.Mode, new Json { ["mode"] = mode }), Priorite.Haute);

@@ -180,6 +180,9 @@ namespace Onyx {
         case WM_SETFOCUS: Focalisee?.Invoke(true); break;
         case WM_KILLFOCUS:
           Focalisee?.Invoke(false);
+          // Held buttons are let go there too, at the pointer's place, as a button-up would.
+          if (boutons != 0 && GetCursorPos(out var ici) && ScreenToClient(hwnd, ref ici))
+            for (int b = 0; b < 5; b++) if ((boutons & 1 << b) != 0) Bouton(b, false, ici.X, ici.Y);
           if (boutons != 0) { boutons = 0; ReleaseCapture(); }   // sinon des boutons restent enfoncés là-bas
           break;
         case WM_SETCURSOR:
@@ -300,6 +303,7 @@ namespace Onyx {
     [DllImport("user32.dll")] static extern IntPtr SetCursor(IntPtr c);
     [DllImport("user32.dll")] static extern bool GetCursorPos(out Point32 p);
     [DllImport("user32.dll")] static extern IntPtr WindowFromPoint(Point32 p);
+    [DllImport("user32.dll")] static extern bool ScreenToClient(IntPtr f, ref Point32 p);
     [DllImport("user32.dll")] static extern bool PostMessage(IntPtr f, int m, IntPtr w, IntPtr l);
     [DllImport("user32.dll")] static extern IntPtr SetTimer(IntPtr f, IntPtr id, int ms, IntPtr p);
     [DllImport("user32.dll")] static extern bool KillTimer(IntPtr f, IntPtr id);

@@ -276,9 +276,9 @@ namespace Onyx
             AppelTexte.Text = texte;
             AppelTexte.Foreground = Pinceau(erreur ? "Rouge" : "Texte2");
             // Empty text hides the line. SansCode is recomputed here because callers change appel
-            // around these calls; it shows only with an account and no session.
+            // around these calls; it shows only for a technician (account or token) and no session.
             Voir(AppelTexte, texte != "");
-            Voir(SansCode, appli.Compte != null && appel == null);
+            Voir(SansCode, (appli.Compte != null || appli.JetonPresent) && appel == null);
         }
 
         private void Appeler(long id, string nom, string genre, string secret)
@@ -413,7 +413,7 @@ namespace Onyx
             string precedent = null;
             foreach (LignePoste ligne in liste)
             {
-                ligne.Entete = ligne.Groupe != precedent && (plusieurs || ligne.Groupe != "")
+                ligne.Entete = !string.Equals(ligne.Groupe, precedent, StringComparison.CurrentCultureIgnoreCase) && (plusieurs || ligne.Groupe != "")
                     ? (ligne.Groupe == "" ? "Sans groupe" : ligne.Groupe)
                     : null;
                 precedent = ligne.Groupe;
