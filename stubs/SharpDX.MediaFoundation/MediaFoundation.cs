@@ -1,6 +1,6 @@
 /*
  * Stand-in for SharpDX.MediaFoundation, which no registry serves. It holds only the members
- * Onyx_Noyau.cs calls and hands each one on to Windows' own Media Foundation through the COM
+ * H264.cs calls and hands each one on to Windows' own Media Foundation through the COM
  * interfaces of NAudio.Wasapi (NAudio.MediaFoundation): a Transform is the COM object of its class
  * id kept as an IMFTransform, and media types, samples, buffers and attributes are the real
  * IMFMediaType, IMFSample, IMFMediaBuffer and IMFAttributes objects. It runs only on Windows.
