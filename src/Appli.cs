@@ -226,12 +226,11 @@ public sealed class Appli : IDisposable {
             // Progress goes through Sur, so avance runs on the UI thread. Cancelling through the
             // token ends here as OperationCanceledException or a cancelled WebException, and both
             // give an empty string.
-            var fichier = await MiseAJour.Telecharger(m, DossierMaj,
+            var exe = await MiseAJour.Telecharger(m, DossierMaj,
                 (a, t) => Sur(() => avance(a, t)), arret);
             // Signals that the download is over before replacement starts; MajDemandee passes null
             // here.
             installation?.Invoke();
-            var exe = fichier;
             // An installed copy goes through Installation.MettreAJour, whose non-null result is
             // returned as the error without restarting. A standalone copy has its executable
             // replaced by the download instead. Both run on a pool thread.

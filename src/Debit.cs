@@ -128,7 +128,7 @@ namespace Onyx
 			if (v.Octets > 6000)
 			{
 				// Durée bornée à une demi-milliseconde pour ne jamais diviser par zéro.
-				double duree = Math.Max(0.5, ici - Math.Max((double)derniereArrivee, v.Depart + trajet));
+				double duree = Math.Max(0.5, ici - Math.Max(derniereArrivee, v.Depart + trajet));
 				passages.Enqueue(new Passage { Quand = ici, Octets = v.Octets, Duree = duree });
 				sommeOctets += v.Octets;
 				sommeDurees += duree;
@@ -149,19 +149,18 @@ namespace Onyx
 			if (excedent > 35 + trajet / 5 && ici - derniereBaisse > Math.Min(300, allerRetour + 40))
 			{
 				// Jamais sous Min.
-				const double Plancher = Min;
 				// Example: 10 Mbit/s with a capacity of 8 gives min(9, max(6.8, 4)) = 6.8 Mbit/s.
 				// With no capacity yet, the cut is 30%.
-				bits = Math.Max(Plancher, capacite > 0 ? Math.Min(bits * 0.9, Math.Max(capacite * 0.85, bits * 0.4)) : bits * 0.7);
+				bits = Math.Max(Min, capacite > 0 ? Math.Min(bits * 0.9, Math.Max(capacite * 0.85, bits * 0.4)) : bits * 0.7);
 				derniereBaisse = ici;
 			}
 			else if (excedent < 22 && v.Octets > 6000)
 			{
 				// Plafonné par la capacité mesurée.
-				bool saturee = capacite > 0 && bits < capacite * 0.9;
+				bool marge = capacite > 0 && bits < capacite * 0.9;
 				// Below 90% of capacity the rate grows 20%, up to 92% of capacity. Otherwise it
 				// grows 0.8% per acknowledgement: 10 → 10.08 Mbit/s.
-				bits = Math.Min(plafond, saturee ? Math.Min(bits * 1.2, capacite * 0.92) : bits * 1.008);
+				bits = Math.Min(plafond, marge ? Math.Min(bits * 1.2, capacite * 0.92) : bits * 1.008);
 			}
 		}
 

@@ -150,8 +150,7 @@ namespace Onyx {
     }
 
     void Recevoir(byte[] m, TaskCompletionSource<string> accord, TaskCompletionSource<string> fini, Canal canal) {
-      Msg kind = (Msg)m[0];
-      switch (kind) {
+      switch ((Msg)m[0]) {
         case Msg.Fin:
           fini.TrySetResult(new Lecteur(m, 1).Json().Texte("motif", "poste"));
           canal.Fermer("fin"); break;
