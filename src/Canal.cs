@@ -27,7 +27,7 @@ namespace Onyx
         readonly Scelleur reception;
 
         // Premier octet d'un battement, et de la réponse qui le renvoie.
-        const byte QuestionBattement = 14;
+        const byte QuestionBattement = (byte)Msg.Battement;
         const byte ReponseBattement = 15;
 
         /// <summary>

@@ -259,7 +259,7 @@ namespace Onyx
 			double avant = montre.Elapsed.TotalMilliseconds;
 			Couleur.VersNv12(image, grille, perimes, nv12, vl, vh, echelle);
 			// Débit visé d'après le débit mesuré et la cadence.
-			int objectif = (int)Math.Min(60000000, Debit.Bits * 0.9 * Math.Max(Cadence, Debit.Bits < 2500000 ? 50 : 25) / 33.3);
+			int objectif = (int)Math.Min(Debit.Max, Debit.Bits * 0.9 * Math.Max(Cadence, Debit.Bits < 2500000 ? 50 : 25) / 33.3);
 			// Example: 5 Mbit/s with Cadence 16 uses max(16, 25) = 25, giving 5M × 0.9 × 25 / 33.3
 			// ≈ 3.38 Mbit/s.
 			encodeur.Debit(objectif);
@@ -281,7 +281,7 @@ namespace Onyx
 			for (int i = 0; i < grille.N; i++) if (etat[i] == Sale) { map[i >> 3] |= (byte)(1 << (i & 7)); Marquer(i, Flou); }
 			premiereVideo = false;
 
-			var m = new Ecrivain(Msg.Image, flux.Length + map.Length + 16).U32(++numero).U8(nettoyage ? (byte)1 : (byte)0)
+			var m = new Ecrivain(Msg.Image, flux.Length + map.Length + 16).U32(++numero).U8(nettoyage ? 1 : 0)
 				.U16(vl).U16(vh).U16(map.Length).Brut(map).Brut(flux).Fin();
 			// Retoucher reads this to detect ongoing motion.
 			dernierMouvement = maintenant;
@@ -402,7 +402,7 @@ namespace Onyx
 			encodeur?.Dispose(); encodeur = null; premiereVideo = true;
 			Debit.Oublier(); // nouvel écran : les envois en vol sont oubliés
 			// The Ecran message with index and size goes out before any tile of the new grid.
-			Sortie?.Invoke(new Ecrivain(Msg.Ecran, 64).U8((byte)i).U16(grille.L).U16(grille.H).Fin(), Priorite.Normale);
+			Sortie?.Invoke(new Ecrivain(Msg.Ecran, 64).U8(i).U16(grille.L).U16(grille.H).Fin(), Priorite.Normale);
 			Journal.Ecrire($"Écran {i + 1}/{liste.Count} {grille.L}x{grille.H} par {capteur.Nom}");
 			return true;
 		}

@@ -35,7 +35,7 @@ namespace Onyx
 
         public ServiceOnyx()
         {
-            ServiceName = "Onyx";
+            ServiceName = Services.Nom;
             // With CanShutdown the service control manager calls OnShutdown at system shutdown,
             // and CanHandlePowerEvent makes it deliver OnPowerEvent; without these the two
             // overrides below would never run.
@@ -233,7 +233,6 @@ namespace Onyx
                         await Task.Delay(1000);
                     }
                 }
-                s = null;
             }
         }
 
@@ -355,7 +354,7 @@ namespace Onyx
         /// </summary>
         public static ClientService Essayer(int delaiMs = 2500)
         {
-            if (!Services.EnMarche("Onyx")) return null;
+            if (!Services.EnMarche(Services.Nom)) return null;
             var c = new ClientService();
             return c.Ouvrir(delaiMs) ? c : null;
         }
@@ -469,7 +468,7 @@ namespace Onyx
             this.session = session;
             // A fixed service name, so only one such service can exist at a time; Preparer removes
             // any leftover with this name before creating it.
-            ServiceName = "OnyxRenfort";
+            ServiceName = Services.NomRenfort;
         }
 
         // Relance le programme en administrateur pour préparer le service de
@@ -507,19 +506,19 @@ namespace Onyx
             System.IO.File.Copy(Config.Executable, copie);
             // Un service qui n'a pas pu s'effacer d'une session précédente : on
             // l'arrête et on le supprime avant de le recréer.
-            if (Services.Existe("OnyxRenfort"))
+            if (Services.Existe(Services.NomRenfort))
             {
                 // A stop failure is ignored; the deletion that follows is not wrapped and would
                 // end Preparer with an exception.
-                try { Services.Arreter("OnyxRenfort"); } catch (Exception) { }
-                Services.Supprimer("OnyxRenfort");
+                try { Services.Arreter(Services.NomRenfort); } catch (Exception) { }
+                Services.Supprimer(Services.NomRenfort);
             }
             // The command line points at the copy and carries "--service-renfort", the pipe name
             // and the parsed session number.
-            Services.Creer("OnyxRenfort", "Onyx, droits temporaires",
+            Services.Creer(Services.NomRenfort, "Onyx, droits temporaires",
                 "Actif le temps d'une prise en main. Se supprime seul.",
                 "\"" + copie + "\" --service-renfort " + tube + " " + numero, false);
-            Services.Demarrer("OnyxRenfort");
+            Services.Demarrer(Services.NomRenfort);
             // 0 after the service was created and asked to start; 2 for bad arguments.
             return 0;
         }
@@ -569,9 +568,9 @@ namespace Onyx
         {
             // Rendue en session 0 au nettoyage, pas seulement dans l'agent : si le
             // service se termine sans passer par l'agent, la politique resterait.
-            if (!Services.Existe("Onyx")) PolitiqueSas.Rendre();
+            if (!Services.Existe(Services.Nom)) PolitiqueSas.Rendre();
             // The service entry is removed while this process is still running.
-            Services.Effacer("OnyxRenfort");
+            Services.Effacer(Services.NomRenfort);
             // Flag 0x00000004 with a null destination asks MoveFileEx to delete Config.Executable
             // at the next restart rather than now.
             Installation.MoveFileEx(Config.Executable, null, 0x00000004);
