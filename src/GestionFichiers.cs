@@ -7,26 +7,9 @@
  * download first requests a tree listing and then queues each listed file on its own.
  */
 using System;
-using System.CodeDom.Compiler;
 using System.Collections.Generic;
-using System.Runtime.CompilerServices;
-using Microsoft.Win32.SafeHandles;
-using System.CodeDom;
-using System.Collections;
-using System.Windows.Forms;
-using SharpDX.Direct3D11;
 using System.IO;
 using System.Linq;
-using System.Net.Sockets;
-using System.Windows.Forms.VisualStyles;
-using System.Windows.Media.Animation;
-using System.Windows.Threading;
-using System.Xml.Serialization;
-using static SharpDX.Utilities;
-using Cursor = System.Windows.Forms.Cursor;
-using Cursors = System.Windows.Forms.Cursors;
-using SaveFileDialog = System.Windows.Forms.SaveFileDialog;
-using MessageBox = System.Windows.Forms.MessageBox;
 
 namespace Onyx
 {

@@ -6,25 +6,7 @@
  * start of a sequence.
  */
 using System;
-using System.Runtime.CompilerServices;
-using System.Text;
-using System.Timers;
-using System.Windows.Forms.VisualStyles;
-using System.ComponentModel.Design;
 using System.IO;
-using System.Net.Sockets;
-using System.Windows;
-using System.Windows.Forms;
-using System.Drawing;
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
-using System.Windows.Media;
-using Application = System.Windows.Forms.Application;
-using Clipboard = System.Windows.Forms.Clipboard;
-using Point = System.Drawing.Point;
-using Rectangle = System.Drawing.Rectangle;
-using Size = System.Drawing.Size;
-using Onyx;
 
 namespace Onyx
 {
