@@ -76,10 +76,10 @@ public sealed class Bandeau : Window {
         // Enter sends the trimmed text to the followed session and adds it as the user's own
         // bubble. Empty text or no session yet leaves the box as typed.
         saisie.KeyDown += (_, e) => {
-            var texte2 = saisie.Text.Trim();
-            if (e.Key != Key.Return || texte2 == "" || session == null) return;
-            appli.Poste.EnvoyerChat(session, texte2);
-            Bulles.Ajouter(chat, defil, texte2, moi: true);
+            var ecrit = saisie.Text.Trim();
+            if (e.Key != Key.Return || ecrit == "" || session == null) return;
+            appli.Poste.EnvoyerChat(session, ecrit);
+            Bulles.Ajouter(chat, defil, ecrit, moi: true);
             saisie.Clear();
         };
         // The key handler above reads defil only when a key is pressed, so it can be assigned

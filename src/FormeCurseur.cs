@@ -236,10 +236,10 @@ namespace Onyx
 			// Icone false makes this a cursor with hotspot X, Y. The bitmaps are deleted after the
 			// call, because the system keeps its own copies. The returned handle belongs to the
 			// caller, who frees it with Detruire.
-			IntPtr c2 = CreateIconIndirect(ref infos);
+			IntPtr curseur = CreateIconIndirect(ref infos);
 			DeleteObject(objet);
 			DeleteObject(m);
-			return c2;
+			return curseur;
 		}
 
 		public static void Detruire(IntPtr curseur)

@@ -33,10 +33,10 @@ namespace Onyx
             {
                 case Msg.Retouches:
                     if (Grille == null) return null;
-                    uint pack;
-                    CodecTuiles.Decoder(m, Grille, out pack, toile.Carreau);
+                    uint numero;
+                    CodecTuiles.Decoder(m, Grille, out numero, toile.Carreau);
                     toile.Montrer();
-                    return pack;
+                    return numero;
                 case Msg.Image:
                     if (Grille == null) return null;
                     var l = new Lecteur(m, 1);
@@ -66,9 +66,9 @@ namespace Onyx
                         toile.Montrer();
                     return id;
                 case Msg.Ecran:
-                    var l2 = new Lecteur(m, 1);
-                    Ecran = l2.U8();
-                    int lg = l2.U16(), h = l2.U16();
+                    var lecteur = new Lecteur(m, 1);
+                    Ecran = lecteur.U8();
+                    int lg = lecteur.U16(), h = lecteur.U16();
                     // Sizes below 16 pixels on either side are refused. Each valid message
                     // replaces the Grille, so later tile updates use the new layout.
                     if (lg < 16 || h < 16) throw new InvalidDataException("Taille d'écran invalide");
