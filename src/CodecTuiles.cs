@@ -76,7 +76,7 @@ namespace Onyx {
     /// palette record takes 1 + 1 + 768 + 4096 = 4866 bytes, so Brut always fits 24 worst-case
     /// tiles.
     /// </summary>
-    const int TailleBrute = 3 * 64 * 64 + 1;  // différences d'un carreau complet
+    const int TailleBrute = 3 * Grille.T * Grille.T + 1;  // différences d'un carreau complet
 
     // Atelier par thread : les groupes codés en parallèle ont chacun
     // leurs tampons, réutilisés d'un groupe à l'autre.
@@ -92,7 +92,7 @@ namespace Onyx {
       /// <summary>
       /// Places holds one palette index per pixel, row by row, with the tile width as the stride.
       /// </summary>
-      public readonly byte[] Places = new byte[64 * 64];
+      public readonly byte[] Places = new byte[Grille.T * Grille.T];
     }
     /// <summary>
     /// Each thread, Parallel.For workers included, creates its own Atelier on first use and keeps

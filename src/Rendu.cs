@@ -163,10 +163,10 @@ float4 filtre(V i) : SV_Target {
             // directe and filtre use Load and ignore it.
             lisse = new SamplerState(carte, new SamplerStateDescription
             {
-                Filter = global::SharpDX.Direct3D11.Filter.MinMagMipLinear,
-                AddressU = global::SharpDX.Direct3D11.TextureAddressMode.Clamp,
-                AddressV = global::SharpDX.Direct3D11.TextureAddressMode.Clamp,
-                AddressW = global::SharpDX.Direct3D11.TextureAddressMode.Clamp,
+                Filter = Filter.MinMagMipLinear,
+                AddressU = TextureAddressMode.Clamp,
+                AddressV = TextureAddressMode.Clamp,
+                AddressW = TextureAddressMode.Clamp,
                 MaximumLod = float.MaxValue
             });
             var bd = BlendStateDescription.Default();
@@ -330,13 +330,13 @@ float4 filtre(V i) : SV_Target {
                     int debut = co;
                     while (co < grille.Colonnes && ((message[masque + ((li * grille.Colonnes + co) >> 3)] >> ((li * grille.Colonnes + co) & 7)) & 1) != 0) co++;
                     if (co == debut) continue;
-                    int gLe = debut * 64, dDr = Math.Min(L, co * 64);
-                    int hHt = li * 64, hBas = Math.Min(H, hHt + 64);
+                    int gauche = debut * Grille.T, droite = Math.Min(L, co * Grille.T);
+                    int haut = li * Grille.T, bas = Math.Min(H, haut + Grille.T);
                     // Canvas pixels are divided by echelle to get video pixels, then by the stride
                     // and coded height, which are the planes' real size, to get UVs. x 128 with
                     // echelle 1 and pas 2048 gives u 0.0625.
-                    Dessiner(gLe, hHt, dDr, hBas, L, H,
-                        new RawVector4((float)(gLe / echelle / pas), (float)(hHt / echelle / hauteurCodee), (float)(dDr / echelle / pas), (float)(hBas / echelle / hauteurCodee)),
+                    Dessiner(gauche, haut, droite, bas, L, H,
+                        new RawVector4((float)(gauche / echelle / pas), (float)(haut / echelle / hauteurCodee), (float)(droite / echelle / pas), (float)(bas / echelle / hauteurCodee)),
                         new RawVector4());
                 }
 
