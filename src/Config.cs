@@ -112,7 +112,8 @@ namespace Onyx
 
     /// <summary>
     /// L'identité du poste dans poste.json : le secret qui lui garde son numéro auprès du relais, ce
-    /// numéro, le vérificateur de l'accès permanent et celui de la reprise promise avant un redémarrage.
+    /// numéro, le vérificateur de l'accès permanent et celui de la reprise promise avant un redémarrage
+    /// ou une mise à jour.
     /// </summary>
     public sealed class Identite
     {
@@ -146,7 +147,7 @@ namespace Onyx
         /// <summary>Null retire l'accès permanent.</summary>
         public Verificateur Permanent { get => Lire("permanent"); set => Ecrire("permanent", value); }
 
-        /// <summary>La reprise qu'un redémarrage laisse au technicien ; null l'efface.</summary>
+        /// <summary>La reprise qu'un redémarrage ou une mise à jour laisse au technicien ; null l'efface.</summary>
         public Verificateur Reprise { get => Lire("reprise"); set => Ecrire("reprise", value); }
     }
 

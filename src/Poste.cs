@@ -24,7 +24,7 @@ namespace Onyx
         readonly List<SessionPoste> sessions = new List<SessionPoste>();
         Verificateur verifCode, verifReprise;
         readonly Lazy<Verificateur> verifAccord = new Lazy<Verificateur>(() => Verificateur.Creer("onyx"));
-        /// <summary>Le poste redémarre : une reprise attend le programme d'après.</summary>
+        /// <summary>Le poste redémarre ou Onyx se met à jour : une reprise attend le programme d'après.</summary>
         volatile bool redemarre;
         /// <summary>Mauvais essais de suite, et fermeture, par genre d'accès.</summary>
         readonly Dictionary<string, (int Echecs, DateTime Jusque)> essais = new Dictionary<string, (int, DateTime)>();
@@ -55,7 +55,7 @@ namespace Onyx
             EstService = service;
             Numero = identite.Numero;
             relaisPropre = relais == null;
-            // La reprise promise avant un redémarrage ne sert qu'au programme qui suit.
+            // La reprise promise avant un redémarrage ou une mise à jour ne sert qu'au programme qui suit.
             verifReprise = identite.Reprise;
             if (verifReprise != null) identite.Reprise = null;
             ClientRelais = relais ?? new ClientRelais(() => new[] { Annonce() });
@@ -147,14 +147,14 @@ namespace Onyx
             if (ferme && genre == "code") NouveauCode();
         }
 
-        /// <summary>Le redémarrage demandé garde la session : le programme suivant accepte sa reprise, celui-ci fait patienter.</summary>
-        internal void Redemarrage(SessionPoste s)
+        /// <summary>Un redémarrage ou une mise à jour garde la session : le programme suivant accepte sa reprise, celui-ci fait patienter.</summary>
+        internal void LaisserReprise(SessionPoste s)
         {
             redemarre = true;
             identite.Reprise = Verificateur.Creer(s.Reprise);
-            Installation.ReprendreAuDemarrage(EstService);
         }
 
+        internal void Redemarrage(SessionPoste s) { LaisserReprise(s); Installation.ReprendreAuDemarrage(EstService); }
         internal IAgent Fabriquer(SessionPoste s) => fabrique(s);
         internal void Ouverte() => SessionOuverte?.Invoke();
         internal void Actualiser() => Change?.Invoke();
@@ -270,6 +270,8 @@ namespace Onyx
         /// <summary>Fin voulue côté poste : le motif dit au technicien pourquoi.</summary>
         public void Couper(string motif)
         {
+            // La reprise s'ouvre sans accord : une session qui attend encore le sien n'y a pas droit.
+            if (motif == "maj" && !EnAttente) core.LaisserReprise(this);
             fin = true;
             Dire(Msg.Fin, new Json { ["motif"] = motif });
             canal.FermerProprement();

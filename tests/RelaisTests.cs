@@ -177,15 +177,22 @@ public class RelaisTests : IClassFixture<RelaisLocal>
         }
     }
 
-    [Fact]
-    public async Task UnRedemarrageGardeLaSessionQueLeProgrammeSuivantReprend()
+    [Theory]
+    [InlineData("redemarrer")]
+    [InlineData("maj")]
+    public async Task UnRedemarrageGardeLaSessionQueLeProgrammeSuivantReprend(string commande)
     {
         var identite = Path.Combine(relais.Dossier, Guid.NewGuid().ToString("N"));
         var poste = Poste(new AgentEssai(), identite);
-        using (var tech = await Connecte("septieme"))
+        poste.DemanderMiseAJour = _ => poste.PourChaque(p => p.Couper("maj"));
+        using (var tech = await Connecte("septieme" + commande))
         using (var s = Essayer(tech, poste, poste.Code))
+        using (var sansAccord = new SessionTech(tech, poste.Numero, null, "accord", null))
         {
-            s.Commande("redemarrer");
+            // Une demande que la personne n'a pas acceptée ne reçoit pas la reprise.
+            sansAccord.Demarrer();
+            Attendre.Que(() => sansAccord.Etat == EtatTech.Attente);
+            s.Commande(commande);
             Attendre.Que(() => s.Etat == EtatTech.Reprise);
             // Tant que l'ancien programme tourne, la reprise patiente.
             await Task.Delay(2500);
