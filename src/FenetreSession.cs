@@ -112,24 +112,34 @@ namespace Onyx
             panneau.Children.Add(new TextBlock { Text = "Fichiers du poste", Style = (Style)FindResource("SousTitre"), Margin = new Thickness(0, 16, 0, 4) });
             panneau.Children.Add(dossier);
             panneau.Children.Add(liste);
-            var actions = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 6, 0, 0) };
+            var actions = new WrapPanel();
             actions.Children.Add(Bouton("Dossier parent", "Secondaire", () => fichiers.Lister(actuel == "" ? "" : Path.GetDirectoryName(actuel.TrimEnd('\\')) ?? "")));
+            actions.Children.Add(Bouton("Récupérer la sélection", "Secondaire", () => Recuperer(liste.SelectedItem as ListBoxItem)));
             actions.Children.Add(Bouton("Envoyer ici…", "Secondaire", Envoyer));
+            actions.Children.Add(Bouton("Envoyer un dossier…", "Secondaire", EnvoyerDossier));
+            var nom = new TextBox { Width = 160, ToolTip = "Nom du nouveau dossier" };
+            actions.Children.Add(nom);
+            actions.Children.Add(Bouton("Nouveau dossier", "Secondaire", () => NouveauDossier(nom.Text.Trim())));
+            actions.Children.Add(Bouton("Annuler les transferts", "Secondaire", Annuler));
+            foreach (Control c in actions.Children) c.Margin = new Thickness(0, 6, 4, 0);
             panneau.Children.Add(actions);
+            var cote = new ScrollViewer { Content = panneau, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
 
             var racine = new DockPanel();
             DockPanel.SetDock(barre, Dock.Top);
             DockPanel.SetDock(vue, Dock.Top);
-            DockPanel.SetDock(panneau, Dock.Right);
+            DockPanel.SetDock(cote, Dock.Right);
             racine.Children.Add(barre);
             racine.Children.Add(vue);
-            racine.Children.Add(panneau);
+            racine.Children.Add(cote);
             racine.Children.Add(surface);
             Content = racine;
 
             session.EtatChange += () => Dispatcher.BeginInvoke(new Action(Actualiser));
+            session.EtatChange += () => { if (session.Etat == EtatTech.Reprise) fichiers.Reinitialiser(); };
             session.Recu += Recevoir;
             session.InfosChange += () => Dispatcher.BeginInvoke(new Action(() => details.Text = Details(session.Infos)));
+            if (session.Infos != null) details.Text = Details(session.Infos);
             Closed += (_, __) => { ComponentDispatcher.ThreadFilterMessage -= Touche; session.Terminer(); fichiers.Dispose(); appli.SessionFermee(this); };
             Actualiser();
         }
@@ -208,7 +218,7 @@ namespace Onyx
             switch ((Msg)m[0])
             {
                 case Msg.Fichier: case Msg.FichierDonnees: case Msg.FichierAccuse:
-                    fichiers.Traiter(m);
+                    lock (fichiers) fichiers.Traiter(m);
                     break;
                 case Msg.Chat:
                     var texte = new Lecteur(m, 1).Json().Texte("texte", "");
@@ -241,20 +251,51 @@ namespace Onyx
                 liste.Items.Add(new ListBoxItem { Content = e.Texte("n", "") + (e.Vrai("d") ? "\\" : "  " + Texte.Octets(e.Nombre("t", 0))), Tag = e });
         }
 
-        /// <summary>Un dossier s'ouvre ; un fichier part dans les Téléchargements de ce PC.</summary>
+        /// <summary>Un dossier s'ouvre ; un fichier est récupéré.</summary>
         void Ouvrir(ListBoxItem i)
         {
-            if (!(i?.Tag is Json e)) return;
-            if (e.Vrai("d")) { fichiers.Lister(e.Texte("c", "")); return; }
+            if (i?.Tag is Json e && e.Vrai("d")) fichiers.Lister(e.Texte("c", ""));
+            else Recuperer(i);
+        }
+
+        /// <summary>Le fichier ou le dossier part dans les Téléchargements de ce PC ; pas un lecteur entier, dont les chemins resteraient absolus.</summary>
+        void Recuperer(ListBoxItem i)
+        {
+            if (!(i?.Tag is Json e) || !DossierOuvert()) return;
             var local = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads");
-            fichiers.Recuperer(e.Texte("c", ""), e.Texte("n", ""), false, e.Long("t", 0), local);
+            fichiers.Recuperer(e.Texte("c", ""), e.Texte("n", ""), e.Vrai("d"), e.Long("t", 0), local);
+        }
+
+        bool DossierOuvert()
+        {
+            if (actuel == "") etat.Text = "Ouvrez d'abord un dossier du poste.";
+            return actuel != "";
         }
 
         void Envoyer()
         {
-            if (actuel == "") { etat.Text = "Ouvrez d'abord un dossier du poste."; return; }
+            if (!DossierOuvert()) return;
             var choix = new Microsoft.Win32.OpenFileDialog { Multiselect = true };
             if (choix.ShowDialog(this) == true) fichiers.Envoyer(choix.FileNames, actuel);
+        }
+
+        void EnvoyerDossier()
+        {
+            if (!DossierOuvert()) return;
+            using (var choix = new System.Windows.Forms.FolderBrowserDialog())
+                if (choix.ShowDialog() == System.Windows.Forms.DialogResult.OK) fichiers.Envoyer(new[] { choix.SelectedPath }, actuel);
+        }
+
+        void NouveauDossier(string nom)
+        {
+            if (nom == "" || nom.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0) etat.Text = "Tapez un nom de dossier valable.";
+            else if (DossierOuvert()) fichiers.NouveauDossier(actuel, nom);
+        }
+
+        /// <summary>Du dernier au premier, pour qu'une place libérée ne lance pas le suivant ; le verrou écarte Traiter, qui allonge Tous et écrit les fichiers.</summary>
+        void Annuler()
+        {
+            lock (fichiers) foreach (var t in Enumerable.Reverse(fichiers.Tous)) fichiers.Annuler(t);
         }
     }
 }
