@@ -91,6 +91,8 @@ namespace Onyx
                     if (Processus.EstSysteme) Journal.Ouvrir(Config.DossierMachine, "agent");
                     AgentDistant.Executer(args[1]);
                     return 0;
+                case "--desinstaller":
+                    return Installation.Desinstaller() == null ? 0 : 1;
                 case "--retirer":
                 case "--acces":
                 case "--installer":
